@@ -1,0 +1,12 @@
+using GalaSoft.MvvmLight;
+
+namespace FirmwareList
+{
+	public enum FirmwareListState
+	{
+		None,
+		GetOne,
+		GetAll,
+		Done
+	}
+}

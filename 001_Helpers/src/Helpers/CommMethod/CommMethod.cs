@@ -1,0 +1,4 @@
+namespace Helpers.CommMethod
+{
+	public delegate void DataReceivedHandler(object sender, byte[] data);
+}

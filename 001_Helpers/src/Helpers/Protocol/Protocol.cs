@@ -1,0 +1,7 @@
+namespace Helpers.Protocol
+{
+    /// <summary>
+    /// 协议事件
+    /// </summary>
+    public class Protocol { }
+}

@@ -1,0 +1,9 @@
+namespace Helpers.SerialPorts
+{
+	public enum SerialMonitorEvents
+	{
+		Add = 1,
+		Remove
+	}
+
+}

@@ -1,0 +1,8 @@
+using LinkUtils;
+
+namespace Protocol
+{
+    public class Protocol
+    {
+    }
+}
