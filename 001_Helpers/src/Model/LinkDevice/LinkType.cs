@@ -1,6 +1,3 @@
-using System.Windows;
-using Link.Control;
-
 namespace Model.LinkDevice
 {
 	public enum LinkType

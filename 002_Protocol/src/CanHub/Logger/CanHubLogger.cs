@@ -502,6 +502,35 @@ namespace CanHub.Logger
                     pos += 2;
                     break;
 
+                case 0x11:
+                    if (pos + 11 > total)
+                    {
+                        return false;
+                    }
+                    values.Title.Add("调制比");
+                    values.Value.Add(BitConverter.ToUInt16(bytes, pos));
+                    pos += 2;
+
+                    values.Title.Add("线电流");
+                    values.Value.Add(BitConverter.ToUInt16(bytes, pos));
+                    pos += 2;
+
+                    values.Title.Add("负载状态");
+                    values.Value.Add(bytes[pos]);
+                    pos++;
+
+                    values.Title.Add("加速度");
+                    values.Value.Add(BitConverter.ToUInt16(bytes, pos));
+                    pos += 2;
+
+                    values.Title.Add("PPM错误");
+                    values.Value.Add(BitConverter.ToUInt16(bytes, pos));
+                    pos += 2;
+
+                    values.Title.Add("通信错误");
+                    values.Value.Add(BitConverter.ToUInt16(bytes, pos));
+                    break;
+
                 case 0x12:
                     if (pos + 32 > total)
                     {
