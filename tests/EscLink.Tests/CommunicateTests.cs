@@ -1,0 +1,112 @@
+using System.Collections.Concurrent;
+using Helpers.Protocol;
+using Model.Commiunicate;
+using Xunit;
+
+namespace EscLink.Tests
+{
+    public class CommunicateTests : IDisposable
+    {
+        private readonly PtyPair pty = new PtyPair();
+        private readonly Communicate link = new Communicate();
+
+        public CommunicateTests()
+        {
+            Assert.True(link.Open(pty.Near, 115200));
+        }
+
+        public void Dispose()
+        {
+            link.Close();
+            pty.Dispose();
+        }
+
+        static Packet Request(byte cmd, PacketHandler handler = null, int retry = 0, int timeout = 500)
+        {
+            var packet = new Packet();
+            ProtocolHelper.CreatPacket(Addr.Host, Addr.Device, 0, cmd, new byte[] { 1, 0 }, 0, 2, NeedAck.Ack, ref packet);
+            packet.Handler = handler;
+            packet.Retry = retry;
+            packet.Timeout = timeout;
+            return packet;
+        }
+
+        static byte[] Answer(byte cmd, params byte[] data)
+        {
+            var packet = new Packet();
+            ProtocolHelper.CreatPacket(Addr.Device, Addr.Host, 0, cmd, data, 0, data.Length, NeedAck.NotAck, ref packet);
+            packet.RawData[5] |= 0x01; // 应答包
+            ushort crc = LinkUtils.Crc.CalcXmodemCrc(packet.RawData, packet.Length - 2);
+            packet.RawData[packet.Length - 2] = (byte)(crc >> 8);
+            packet.RawData[packet.Length - 1] = (byte)crc;
+            return packet.RawData.Take(packet.Length).ToArray();
+        }
+
+        [Fact]
+        public void RequestWithHandlerGetsTheAnswer()
+        {
+            var done = new TaskCompletionSource<(PacketEvents, Packet)>();
+            Assert.True(link.SendPacket(Request(GenericCmd.GetVersion, (e, p) => done.TrySetResult((e, p))), true));
+
+            byte[] request = pty.ReadPacket();
+            Assert.Equal(GenericCmd.GetVersion, request[Field.Cmd]);
+            byte[] answer = Answer(GenericCmd.GetVersion, 0x12, 0x34);
+            pty.Far.Write(answer, 0, 5);
+            Thread.Sleep(50);
+            pty.Far.Write(answer, 5, answer.Length - 5);
+
+            Assert.True(done.Task.Wait(3000));
+            var (e, p) = done.Task.Result;
+            Assert.Equal(PacketEvents.PacketAck, e);
+            Assert.Equal((Addr.Device, PacketType.Ack, (byte)11), (p.Sender, p.Type, p.Length));
+            Assert.Equal(new byte[] { 0x12, 0x34 }, p.RawData.Skip(7).Take(2));
+        }
+
+        [Fact]
+        public void SilentPeerGivesNotAckAfterRetries()
+        {
+            var done = new TaskCompletionSource<PacketEvents>();
+            link.SendPacket(Request(GenericCmd.Ping, (e, p) => done.TrySetResult(e), retry: 2, timeout: 100), true);
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(GenericCmd.Ping, pty.ReadPacket()[Field.Cmd]);
+            Assert.True(done.Task.Wait(3000));
+            Assert.Equal(PacketEvents.PacketNotAck, done.Task.Result);
+            Assert.Throws<TimeoutException>(() => pty.ReadPacket(300));
+        }
+
+        [Fact]
+        public void AnswerFromAnotherCommandDoesNotCount()
+        {
+            var done = new TaskCompletionSource<PacketEvents>();
+            link.SendPacket(Request(GenericCmd.Ping, (e, p) => done.TrySetResult(e), retry: 0, timeout: 400), true);
+            pty.ReadPacket();
+            byte[] other = Answer(GenericCmd.GetVersion);
+            pty.Far.Write(other, 0, other.Length);
+            Assert.True(done.Task.Wait(3000));
+            Assert.Equal(PacketEvents.PacketNotAck, done.Task.Result);
+        }
+
+        [Fact]
+        public void SendNowGoesAheadOfQueuedPackets()
+        {
+            link.SendPacket(Request(0x20, (e, p) => { }, timeout: 300), true);
+            Assert.Equal(0x20, pty.ReadPacket()[Field.Cmd]);
+            link.SendPacket(new List<Packet> { Request(0x21), Request(0x22) }, false);
+            link.SendPacket(Request(0x23), true);
+            Assert.Equal(new byte[] { 0x23, 0x21, 0x22 }, Enumerable.Range(0, 3).Select(_ => pty.ReadPacket()[Field.Cmd]));
+        }
+
+        [Fact]
+        public void PauseUnpackHandsOutRawBytes()
+        {
+            link.PauseUnpack = true;
+            pty.Far.Write(new byte[] { 0x81, 0x02, 0x83 }, 0, 3);
+            for (int i = 0; i < 100 && link.GetReceivedQueueCount() < 3; i++)
+                Thread.Sleep(20);
+            var bytes = new List<byte>();
+            Assert.Equal(2, link.GetReceivedQueue(2, ref bytes));
+            Assert.Equal(1, link.GetReceivedQueue(link.GetReceivedQueueCount(), ref bytes));
+            Assert.Equal(new byte[] { 0x81, 0x02, 0x83 }, bytes);
+        }
+    }
+}
