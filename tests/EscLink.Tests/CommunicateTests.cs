@@ -46,7 +46,7 @@ namespace EscLink.Tests
         public void RequestWithHandlerGetsTheAnswer()
         {
             var done = new TaskCompletionSource<(PacketEvents, Packet)>();
-            Assert.True(link.SendPacket(Request(GenericCmd.GetVersion, (e, p) => done.TrySetResult((e, p))), true));
+            Assert.True(link.SendPacket(Request(GenericCmd.GetVersion, (e, p) => done.TrySetResult((e, p)), timeout: 2000), true));
 
             byte[] request = pty.ReadPacket();
             Assert.Equal(GenericCmd.GetVersion, request[Field.Cmd]);
