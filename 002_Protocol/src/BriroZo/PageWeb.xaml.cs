@@ -1,4 +1,4 @@
-using BriroZo.ViewModel;
+using MainWindowViewModel = Link.ViewModel.MainViewModel;
 using CanHub.Logger;
 using LinkUtils;
 using Newtonsoft.Json;

@@ -1,5 +1,3 @@
-using Link.Instrument;
-using Link.Util;
 using Link.ViewModel;
 using System;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using Link.Instrument;
 using Link.ViewModel;
 using System.Windows;
 using System.Windows.Controls;

@@ -9,8 +9,8 @@ using System.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 
-using Link.Helpers.Protocol;
-using Link.TiFocDevices;
+using Helpers.Protocol;
+using TiFocDevices;
 
 namespace Link.ViewModel
 {
@@ -265,7 +265,7 @@ namespace Link.ViewModel
         private void GetDevicePlotData(byte addr)
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(KeilPC.PC, addr, NotUsed.Value, MsgID.GetDeviceStatus, NeedAck.NotRequired, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, addr, 0, FocCmd.GetStatus1, NeedAck.NotAck, ref packet);
             packet.Handler = GetDevicePlotDataAck;
             packet.Retry = 2;
             packet.Timeout = 50;
@@ -408,7 +408,7 @@ namespace Link.ViewModel
         private void GetDeviceStatus1(byte addr)
         {
             Packet txPacket = new Packet();
-            ProtocolHelper.CreatPacket(KeilPC.PC, addr, NotUsed.Value, MsgID.GetDeviceStatus, NeedAck.NotRequired, ref txPacket);
+            ProtocolHelper.CreatPacket(Addr.Host, addr, 0, FocCmd.GetStatus1, NeedAck.NotAck, ref txPacket);
             txPacket.Handler = DeviceGetStatus1Callback;
             txPacket.Retry = 3;
             txPacket.Timeout = 50;
@@ -502,7 +502,7 @@ namespace Link.ViewModel
         private void DeviceGetStatus2(byte addr)
         {
             Packet txPacket = new Packet();
-            ProtocolHelper.CreatPacket(KeilPC.PC, addr, NotUsed.Value, MsgID.GetDeviceStatus2, NeedAck.NotRequired, ref txPacket);
+            ProtocolHelper.CreatPacket(Addr.Host, addr, 0, FocCmd.GetStatus2, NeedAck.NotAck, ref txPacket);
             txPacket.Handler = Handler_DeviceGetStatus2;
             txPacket.Retry = 3;
             txPacket.Timeout = 50;
@@ -587,14 +587,14 @@ namespace Link.ViewModel
             if (enable)
             {
                 byte[] parm = { 0x00, 0x00, 0x00, 0x00 };
-                ProtocolHelper.CreatPacket(KeilPC.PC, TiFocEsc.Address, NotUsed.Value, MsgID.EnterDebugMode, parm, 0x00, 4, NeedAck.NotRequired, ref txPacket);
+                ProtocolHelper.CreatPacket(Addr.Host, TiFocEsc.Address, 0, GenericCmd.EnterFactoryMode, parm, 0x00, 4, NeedAck.NotAck, ref txPacket);
                 txPacket.Handler = Handler_DeviceEnterDebugMode;
                 txPacket.Retry = 3;
                 txPacket.Timeout = 100;
             }
             else
             {
-                ProtocolHelper.CreatPacket(KeilPC.PC, TiFocEsc.Address, NotUsed.Value, MsgID.ExitDebugMode, NeedAck.NotRequired, ref txPacket);
+                ProtocolHelper.CreatPacket(Addr.Host, TiFocEsc.Address, 0, GenericCmd.ExitFactoryMode, NeedAck.NotAck, ref txPacket);
                 txPacket.Handler = Handler_DeviceExitDebugMode;
                 txPacket.Retry = 3;
                 txPacket.Timeout = 100;
@@ -788,7 +788,7 @@ namespace Link.ViewModel
             byte[] parm = new byte[2];
             parm[0] = (byte)ppm;
             parm[1] = (byte)(ppm >> 8);
-            ProtocolHelper.CreatPacket(KeilPC.PC, addr, NotUsed.Value, MsgID.SetPPM, parm, 0x00, 2, NeedAck.Require, ref txPacket);
+            ProtocolHelper.CreatPacket(Addr.Host, addr, 0, FocCmd.SetPPM, parm, 0x00, 2, NeedAck.Ack, ref txPacket);
             txPacket.Handler = Handler_SetDevicePPM;
             txPacket.Retry = 3;
             txPacket.Timeout = 100;
@@ -855,7 +855,7 @@ namespace Link.ViewModel
             tx.Handler = ScriptPacketHandler;
             tx.Retry = 0;
             tx.Timeout = 100;
-            ProtocolHelper.CreatPacket(KeilPC.PC, receiver, NotUsed.Value, cmd, NeedAck.NotRequired, ref tx);
+            ProtocolHelper.CreatPacket(Addr.Host, receiver, 0, cmd, NeedAck.NotAck, ref tx);
             SendPacket(tx, true);
             return true;
         }

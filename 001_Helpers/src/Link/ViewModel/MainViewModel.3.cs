@@ -1,20 +1,12 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using HandyControl.Data;
-using HandyControl.Tools;
-using HandyControl.Tools.Extension;
 using Link.Control;
-using Link.Helpers.Device;
-using Link.Helpers.Protocol;
-using Link.Helpers.SerialPorts;
-using Link.Model.ALROTIX;
-using Link.Model.Commiunicate;
-using Link.Model.LinkDevice;
-using Link.Model.TiFocDevice;
-using Link.Plot;
-using Link.TreeModel;
-using Link.Utils.DllExport;
-using Link.View;
+using Helpers.Device;
+using Helpers.Protocol;
+using Helpers.SerialPorts;
+using Model.Commiunicate;
+using Model.LinkDevice;
 using LinkUtils;
 using Microsoft.Win32;
 using OxyPlot;
@@ -28,53 +20,26 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interactivity;
 using System.Windows.Media;
 using TiFocDevices;
 using Utils.DebugHelper;
-using Utils.Excel;
-using Link.Devices.Upgrade;
+using Devices.Upgrade;
 using static Utils.DebugHelper.DebugHelper;
-using DevicesAssistant.Pages.UpgradePages;
 
 namespace Link.ViewModel
 {
     public partial class MainViewModel : ViewModelBase
     {
-        public BaseControl PageDeviceStatus { get; set; }
-        public BaseControl PageLinkProt { get; set; }
 
-        private TiFocDevice TiFocEsc;
-        private LinkDevice CurrentLink;
-        private List<SerialPortDesc> LinkDevices;
 
-        private int FirmwareListSelectIndex = 0;
-        public DeviceUpgrade LinkUpgrade;
-        public DeviceUpgrade deviceUpgrade;
-        public BaseControl PageLinkUpgrade { get; set; }
-        public BaseControl LinkDeviceSelected { get; set; }
-        public BaseControl LinkHwVer { get; set; }
-        public BaseControl LinkAppVer { get; set; }
-        public BaseControl LinkSN { get; set; }
-        public BaseControl ChkLinkFirmwareList { get; set; }
-        public BaseControl LinkDownloadFw { get; set; }
-        public BaseControl LinkDeleteSelect { get; set; }
-        public BaseControl LinkDeleteAll { get; set; }
-        public ObservableCollection<FirmwareList.FirmwareListInfo> LinkFirmwareList { get; set; }
-        public BaseControl BtnLinkUpgrade { get; set; }
-        public BaseControl BtnDownloadToLink { get; set; }
-        public BaseControl BtnLinkOpenFirmware { get; set; }
         public BaseControl PageDeviceInfo { get; set; }
         public BaseControl PageDeviceOnlineUpgrade{ get; set; }
         public BaseControl PageDeviceUpgrade{ get; set; }
         public BaseControl BtnLocalUpgrade { get; set; }
 
-        public string AppVersion { get; set; }
-        private string CurrentPageName { get; set; }
 
         public BaseControl BDLinkOnline { get; set; }
 
-        private DebugHelper DebugOption;
         public BaseControl LinkUpgradeProgressBar
         {
             get;
@@ -87,7 +52,6 @@ namespace Link.ViewModel
             set;
         }
 
-        Communicate LinkCommiunicate;
         public void LinkManagerInit()
         {
             PageLinkProt = new BaseControl()
@@ -325,7 +289,7 @@ namespace Link.ViewModel
         private void PingLink()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, 254, 0, (byte)Command.CMD_GETLINKVER, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.Ping, NeedAck.NotAck, ref packet);
             packet.Handler = Handler_PingLink;
             packet.Retry = 3;
             packet.Timeout = 1000;
@@ -346,7 +310,7 @@ namespace Link.ViewModel
         private void GetLinkVersion()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, 254, 0, (byte)Command.CMD_GETLINKVER, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.GetVersion, NeedAck.NotAck, ref packet);
             packet.Handler = Handler_LinkVersion;
             packet.Retry = 3;
             packet.Timeout = 300;
@@ -417,7 +381,7 @@ namespace Link.ViewModel
         private void GetLinkFirmwareList()
         {
             FirmwareListState = FirmwareList.FirmwareListState.GetAll;
-            GetLinkFirmwareInfo((byte)DataType.APP, 0);
+            GetLinkFirmwareInfo((byte)DataType.App, 0);
         }
 
         /// <summary>
@@ -429,7 +393,7 @@ namespace Link.ViewModel
             byte[] param = new byte[] { type, index };
             if (index < 1)
             {
-                ProtocolHelper.CreatPacket(255, 254, 0, (byte)Command.CMD_GETFWINFO, param, 0, 2, NeedAck.NONEED, ref packet);
+                ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.LinkGetFirmwareInfo, param, 0, 2, NeedAck.NotAck, ref packet);
                 packet.Handler = Handler_LinkFirmwareList;
                 packet.Retry = 3;
                 packet.Timeout = 100;
@@ -460,13 +424,13 @@ namespace Link.ViewModel
                             LinkFirmwareList[index].IsVaild = true;
                             switch (type)
                             {
-                                case DataType.DATA:
+                                case DataType.Data:
                                     LinkFirmwareList[index].Type = "固件";
                                     break;
-                                case DataType.BOOT:
+                                case DataType.Boot:
                                     LinkFirmwareList[index].Type = "固件";
                                     break;
-                                case DataType.APP:
+                                case DataType.App:
                                     LinkFirmwareList[index].Type = "固件";
                                     break;
                             }
@@ -538,17 +502,17 @@ namespace Link.ViewModel
             packet.Handler = Handler_GetLinkDeviceInfo;
             packet.Retry = 3;
             packet.Timeout = 300;
-            ProtocolHelper.CreatPacket(255, 254, 0, (byte)Command.CMD_GETLINKVER, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.GetVersion, NeedAck.NotAck, ref packet);
             PktList.Add(packet);
             for (int i = 0; i < 16; i++)
             {
-                byte[] param = new byte[] { (byte)DataType.APP, (byte)i };
+                byte[] param = new byte[] { (byte)DataType.App, (byte)i };
 
                 Packet packet1 = new Packet();
                 packet1.Handler = Handler_GetLinkDeviceInfo;
                 packet1.Retry = 3;
                 packet1.Timeout = 300;
-                ProtocolHelper.CreatPacket(255, 254, 0, (byte)Command.CMD_GETFWINFO, param, 0, 2, NeedAck.NONEED, ref packet1);
+                ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.LinkGetFirmwareInfo, param, 0, 2, NeedAck.NotAck, ref packet1);
                 PktList.Add(packet1);
             }
             SendPackets(PktList);
@@ -560,12 +524,12 @@ namespace Link.ViewModel
             {
                 switch (packet.Cmd)
                 {
-                    case (byte)Command.CMD_GETLINKVER:
+                    case (byte)GenericCmd.GetVersion:
                         {
                             Handler_LinkVersion(e, packet);
                         }
                         break;
-                    case (byte)Command.CMD_GETFWINFO:
+                    case (byte)GenericCmd.LinkGetFirmwareInfo:
                         {
                             byte index = (byte)BitConverter.ToChar(packet.RawData, 8);
                             if (index < 1)
@@ -587,7 +551,7 @@ namespace Link.ViewModel
                 Packet packet = new Packet();
                 byte[] param = new byte[] { type, index };
 
-                ProtocolHelper.CreatPacket(255, 254, 0, (byte)Command.CMD_DELFIRMWARE, param, 0, 2, NeedAck.NONEED, ref packet);
+                ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.LINK_DELETE_FW, param, 0, 2, NeedAck.NotAck, ref packet);
                 packet.Handler = Handler_DeleteLinkFirmware;
                 packet.Retry = 3;
                 packet.Timeout = 100;
@@ -620,9 +584,9 @@ namespace Link.ViewModel
         private void LinkUpgrade_SetFirmwareInfo()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, 254, 0, (byte)Command.CMD_SETFWINFO,
-                        LinkUpgrade.LinkSetFwInfoPacket.RawData,
-                        0, LinkUpgrade.LinkSetFwInfoPacket.Length, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.LINK_SET_FW_INFO,
+                        deviceUpgrade.LinkSetFwInfoPacket.RawData,
+                        0, deviceUpgrade.LinkSetFwInfoPacket.Length, NeedAck.NotAck, ref packet);
 
             packet.Handler = LinkUpgradeSetFirmwareInfoAck;
             packet.Retry = 3;
@@ -662,8 +626,8 @@ namespace Link.ViewModel
             {
                 param.AddRange(data);
             }
-            ProtocolHelper.CreatPacket(255, addr, 0, (byte)Command.CMD_SETQUERY, param.ToArray(), 0,
-            param.Count, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, addr, 0, (byte)GenericCmd.SetStatus, param.ToArray(), 0,
+            param.Count, NeedAck.NotAck, ref packet);
 
             packet.Handler = handler;
             packet.Retry = retry;
@@ -680,8 +644,8 @@ namespace Link.ViewModel
             {
                 param.AddRange(data);
             }
-            ProtocolHelper.CreatPacket(255, addr, 0, (byte)Command.CMD_GETQUERY, param.ToArray(), 0,
-                param.Count, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, addr, 0, (byte)GenericCmd.GetStatus, param.ToArray(), 0,
+                param.Count, NeedAck.NotAck, ref packet);
 
             packet.Handler = handler;
             packet.Retry = retry;
@@ -700,8 +664,8 @@ namespace Link.ViewModel
             {
                 param.AddRange(data);
             }
-            ProtocolHelper.CreatPacket(255, addr, 0, (byte)Command.CMD_SETPARAM, param.ToArray(), 0,
-            param.Count, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, addr, 0, (byte)GenericCmd.SetParam, param.ToArray(), 0,
+            param.Count, NeedAck.NotAck, ref packet);
 
             packet.Handler = handler;
             packet.Retry = retry;
@@ -719,8 +683,8 @@ namespace Link.ViewModel
             {
                 param.AddRange(data);
             }
-            ProtocolHelper.CreatPacket(255, addr, 0, (byte)Command.CMD_GETPARAM, param.ToArray(), 0,
-                param.Count, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, addr, 0, (byte)GenericCmd.GetParam, param.ToArray(), 0,
+                param.Count, NeedAck.NotAck, ref packet);
 
             packet.Handler = handler;
             packet.Retry = retry;
@@ -759,14 +723,14 @@ namespace Link.ViewModel
         private bool SendCmdPacket(byte receiver, byte cmd)
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, receiver, 0, cmd, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, receiver, 0, cmd, NeedAck.NotAck, ref packet);
             return SendPacket(packet);
         }
 
         private bool SendCmdPacket(byte receiver, byte cmd, byte[] data, long offset, long len)
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, receiver, 0, cmd, data, offset, len, NeedAck.NONEED, ref packet);
+            ProtocolHelper.CreatPacket(255, receiver, 0, cmd, data, offset, len, NeedAck.NotAck, ref packet);
             return SendPacket(packet);
         }
 
@@ -951,7 +915,7 @@ namespace Link.ViewModel
         {
             if (TiFocEsc.IsConnected == true)
             {
-                SendCmdPacket(TiFocEsc.Address, (byte)Command.CMD_GETFOCDEVSTATUS1);
+                SendCmdPacket(TiFocEsc.Address, (byte)FocCmd.GetStatus1);
             }
         }
 
@@ -959,7 +923,7 @@ namespace Link.ViewModel
         {
             if (TiFocEsc.IsConnected == true)
             {
-                SendCmdPacket(TiFocEsc.Address, (byte)Command.CMD_GETFOCDEVSTATUS2);
+                SendCmdPacket(TiFocEsc.Address, (byte)FocCmd.GetStatus2);
             }
         }
 
@@ -969,7 +933,7 @@ namespace Link.ViewModel
             byte[] data = new byte[2];
             data[0] = (byte)index;
             data[1] = (byte)(index >> 8);
-            SendCmdPacket(addr, (byte)Command.CMD_GETQUERY, data, 0, 2);
+            SendCmdPacket(addr, (byte)GenericCmd.GetStatus, data, 0, 2);
         }
 
         private void SetStatus(byte addr, ushort index, List<byte> data)
@@ -978,7 +942,7 @@ namespace Link.ViewModel
             param.Add((byte)index);
             param.Add((byte)(index >> 8));
             param.AddRange(data);
-            SendCmdPacket(addr, (byte)Command.CMD_SETQUERY, param.ToArray(), 0, param.Count);
+            SendCmdPacket(addr, (byte)GenericCmd.SetStatus, param.ToArray(), 0, param.Count);
         }
 
         private void GetFocStatus(ushort index)

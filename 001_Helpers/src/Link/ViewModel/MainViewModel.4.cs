@@ -1,7 +1,6 @@
 using CanHub.Logger;
 using ConfigHelper;
 using Devices.Upgrade;
-using EscLink.Configure;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using HandyControl.Data;
@@ -126,7 +125,7 @@ namespace Link.ViewModel
             BtnNavigate = new BaseControl("Navigate") { Command = new RelayCommand<FunctionEventArgs<object>>(PageSelectionChanged) };
             PageSwitch("端口连接");
 
-            DrameToOnline = new BaseControl("Link未连接") { IsEnabled = false };
+            BDLinkOnline = new BaseControl("Link未连接") { IsEnabled = false };
             DeviceOnline = new BaseControl("设备未连接") { IsEnabled = false };
             BtnWebsite = new BaseControl("打开官网") { Command = new RelayCommand(OnOpenWebsite) };
             BtnMailTo = new BaseControl("发送右键") { Command = new RelayCommand(OnMailTo) };
@@ -233,7 +232,7 @@ namespace Link.ViewModel
         {
             //2.检查固件是否匹配版本，向设备请求版本信息，如果固件匹配，才写入固件
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, 0, 0x02, NeedAck.NeedAck, ref packet);
+            ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, 0, 0x02, NeedAck.Ack, ref packet);
             packet.Handler = Handler_DeviceUpgradeCheckVersion;
             packet.Retry = 6;
             packet.Timeout = 500;
@@ -321,7 +320,7 @@ namespace Link.ViewModel
         private void DeviceUpgrade_DataPrepare()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, 0xFF, 0x05, deviceUpgrade.PreparePacket.RawData, 0, deviceUpgrade.PreparePacket.Length, NeedAck.NeedAck, ref packet);
+            ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, 0xFF, 0x05, deviceUpgrade.PreparePacket.RawData, 0, deviceUpgrade.PreparePacket.Length, NeedAck.Ack, ref packet);
             packet.Handler = Handler_DeviceUpgradeDataPrepare;
             if (IsDownloadToLink)
             {
@@ -360,7 +359,7 @@ namespace Link.ViewModel
             for (int i = 0; i < deviceUpgrade.DataPackets.Count; i++)
             {
                 Packet packet = new Packet();
-                ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, (byte)packetid, 0x06, deviceUpgrade.DataPackets[packetid].RawData, 0, deviceUpgrade.DataPackets[packetid].Length, NeedAck.NeedAck, ref packet);
+                ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, (byte)packetid, 0x06, deviceUpgrade.DataPackets[packetid].RawData, 0, deviceUpgrade.DataPackets[packetid].Length, NeedAck.Ack, ref packet);
                 packet.Handler = Handler_DeviceUpgradeWriteAppData;
                 packet.Retry = 3;
                 packet.Timeout = 1000;
@@ -408,7 +407,7 @@ namespace Link.ViewModel
         private void DeviceUpgrade_Verify()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, 0, 0x07, deviceUpgrade.VerifyPacket.RawData, 0, deviceUpgrade.VerifyPacket.Length, NeedAck.NeedAck, ref packet);
+            ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, 0, 0x07, deviceUpgrade.VerifyPacket.RawData, 0, deviceUpgrade.VerifyPacket.Length, NeedAck.Ack, ref packet);
             packet.Handler = Handler_DeviceUpgradeVerify;
             packet.Retry = 3;
             packet.Timeout = 1000;
@@ -437,7 +436,7 @@ namespace Link.ViewModel
         private void DeviceExitBoot(byte addr)
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(0xFF, addr, 0, 0x08, NeedAck.NeedAck, ref packet);
+            ProtocolHelper.CreatPacket(0xFF, addr, 0, 0x08, NeedAck.Ack, ref packet);
             packet.Handler = DeviceExitBootAck;
             packet.Retry = 3;
             packet.Timeout = 100;
@@ -534,6 +533,7 @@ namespace Link.ViewModel
             TxtDebugData = new BaseControl("数据") { Content = "",Visibility= Visibility.Collapsed };
             BtnDebugSend = new BaseControl("发送") { Command = new RelayCommand(OnDebugSend), Visibility = Visibility.Collapsed };
 
+            BtnLogLoad = new BaseControl("加载日志") { Command = new RelayCommand(OnLoadLog) };
             HubLogger = new CanHubLogger();
         }
 
@@ -601,7 +601,7 @@ namespace Link.ViewModel
                 Converter.HexStringToBytes(data, ref buffer);
                 if (buffer.Any())
                 {
-                    SendCmdPacket(caddr, ccmd, buffer.ToArray());
+                    SendCmdPacket(caddr, ccmd, buffer.ToArray(), 0, buffer.Count);
                 }
                 else
                 {

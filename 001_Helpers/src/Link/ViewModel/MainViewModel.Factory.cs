@@ -18,7 +18,7 @@ namespace Link.ViewModel
         private bool IsDownloadToLink;
         private string FirmwaresRoot;
         private string ProductFirmwaresDir;
-        private List<NavigatePage> Pages;
+        public List<NavigatePage> Pages { get; private set; }
         private object page;
         private string AppRootPath;
         private System.Threading.Thread ThreadTimer;
@@ -297,7 +297,7 @@ namespace Link.ViewModel
                     }
                     cmd.AddRange(data);
                 }
-                Helpers.Protocol.ProtocolHelper.CreatPacket(0xFF, esc_addr[0], 0x00, cmd4[0], cmd.ToArray(), 0, (uint)cmd.Count, Helpers.Protocol.NeedAck.NoAck, ref packet);
+                Helpers.Protocol.ProtocolHelper.CreatPacket(0xFF, esc_addr[0], 0x00, cmd4[0], cmd.ToArray(), 0, (uint)cmd.Count, Helpers.Protocol.NeedAck.NotAck, ref packet);
                 packet.Handler = null;
                 packet.Retry = 0;
                 packet.Timeout = 0;

@@ -317,7 +317,7 @@ namespace Link.ViewModel
                 RequestLicenseMsg.Clear();
                 TiFocEsc.IsFactoryMode = false;
                 Packet packet = new Packet();
-                ProtocolHelper.CreatPacket(0xff, TiFocEsc.Address, 0x00, 0xE0, new byte[] { 0xA3, 0x9B, 0xD7, 0x2F }, 0, 4, NeedAck.NoAck, ref packet);
+                ProtocolHelper.CreatPacket(0xff, TiFocEsc.Address, 0x00, 0xE0, new byte[] { 0xA3, 0x9B, 0xD7, 0x2F }, 0, 4, NeedAck.NotAck, ref packet);
                 packet.Handler = Handler_StartLicense;
                 packet.Retry = 3;
                 packet.Timeout = 100;

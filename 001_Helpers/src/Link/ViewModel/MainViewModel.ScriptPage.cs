@@ -24,7 +24,7 @@ namespace Link.ViewModel
             packet.Handler = ScriptPacketHandler;
             packet.Retry = retry;
             packet.Timeout = timeout;
-            ProtocolHelper.CreatPacket(Device.PC, receiver, 0x00, cmd, data, offset, len, NeedAck.Ack, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, receiver, 0x00, cmd, data, offset, len, NeedAck.Ack, ref packet);
             SendPacket(packet, true);
             return true;
         }
@@ -133,7 +133,7 @@ namespace Link.ViewModel
 
                                 if (status == ActionStatus.Excute)
                                 {
-                                    ScriptSendPacket(Device.Link, 0xB0, BitConverter.GetBytes(value), 0, 2, 0);
+                                    ScriptSendPacket(Addr.Link, 0xB0, BitConverter.GetBytes(value), 0, 2, 0);
                                     waitResponse.IsWaitResponse = true;
                                     waitResponse.Cmd = 0xB0;
                                     waitResponse.ResponseEvent.Reset();
@@ -217,7 +217,7 @@ namespace Link.ViewModel
 
                                             if (status == ActionStatus.Excute)
                                             {
-                                                ScriptSendPacket(Device.Link, 0xB0, BitConverter.GetBytes((ushort)tmpppm), 0, 2, 0);
+                                                ScriptSendPacket(Addr.Link, 0xB0, BitConverter.GetBytes((ushort)tmpppm), 0, 2, 0);
                                                 waitResponse.IsWaitResponse = true;
                                                 waitResponse.Cmd = 0xB0;
                                                 waitResponse.ResponseEvent.Reset();
@@ -712,12 +712,12 @@ namespace Link.ViewModel
 
             if (bytes.Count > 0)
             {
-                ProtocolHelper.CreatPacket(Device.PC, Convert.ToByte(addr), 0x00, Convert.ToByte(cmd), bytes.ToArray(), 0, bytes.Count, type, ref p);
+                ProtocolHelper.CreatPacket(Addr.Host, Convert.ToByte(addr), 0x00, Convert.ToByte(cmd), bytes.ToArray(), 0, bytes.Count, type, ref p);
                 SendPacket(p, true);
             }
             else
             {
-                ProtocolHelper.CreatPacket(Device.PC, Convert.ToByte(addr), 0x00, Convert.ToByte(cmd), type, ref p);
+                ProtocolHelper.CreatPacket(Addr.Host, Convert.ToByte(addr), 0x00, Convert.ToByte(cmd), type, ref p);
                 SendPacket(p, true);
             }
         }

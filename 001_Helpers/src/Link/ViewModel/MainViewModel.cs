@@ -5,9 +5,7 @@ using System.Windows.Controls;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Threading;
-using Link.Confing;
 using TiFocDevices;
-using EscLink.Helpers;
 
 namespace Link.ViewModel
 {
@@ -392,6 +390,10 @@ namespace Link.ViewModel
                 IsChecked = false,
                 Command = new GalaSoft.MvvmLight.Command.RelayCommand(OnPlotSerialSelect, false),
             };
+            this.BtnPlotClear = new Control.BaseControl("清除曲线")
+            {
+                Command = new GalaSoft.MvvmLight.Command.RelayCommand(OnPlotClear, false),
+            };
             this.CheckPlotReset = new Control.BaseControl("重置")
             {
                 IsChecked = false,
@@ -634,6 +636,7 @@ namespace Link.ViewModel
 
             this.ScriptButtonList = new ObservableCollection<Control.BaseControl>();
             this.ScriptButtonLog = new ObservableCollection<ItemList.TestItem>();
+            this.PageSwitchEvent += OnSwitchToDeviceStatusPage;
 
             if (DebugOption.isEnable)
             {
@@ -674,7 +677,7 @@ namespace Link.ViewModel
              //当前连接设备支持读写数据
                 if (this.CurrentLink.IsConnected && !this.LinkUpgrade.IsUpgrading)
                 {
-                    if (this.TiFocEsc.IsConnected && this.TiFocEsc.RunMode == EscLink.Helpers.Device.DeviceHelper.DeviceRunMode.App && !this.deviceUpgrade.IsUpgrading && !this.TiFocEsc.IsLegendStatusProtocol)
+                    if (this.TiFocEsc.IsConnected && this.TiFocEsc.RunMode == Helpers.Device.DeviceHelper.DeviceRunMode.App && !this.deviceUpgrade.IsUpgrading && !this.TiFocEsc.IsLegendStatusProtocol)
                     {
                         this.BtnRecordData.IsEnabled = true;
                         this.BtnRecordRunning.IsEnabled = true;
@@ -873,7 +876,7 @@ namespace Link.ViewModel
             {
                 this.WindowsNotify(Status.Warning, "当前设备协议版本不受支持，请升级至最新固件");
             }
-            else if (this.TiFocEsc.RunMode == EscLink.Helpers.Device.DeviceHelper.DeviceRunMode.Loader)
+            else if (this.TiFocEsc.RunMode == Helpers.Device.DeviceHelper.DeviceRunMode.Loader)
             {
                 this.WindowsNotify(Status.Warning, "当前设备处于引导模式");
             }
@@ -889,7 +892,7 @@ namespace Link.ViewModel
                 }
                 if (this.BtnRecordRunning.IsChecked)
                 {
-                    if (this.TiFocEsc.RunMode == EscLink.Helpers.Device.DeviceHelper.DeviceRunMode.Loader)
+                    if (this.TiFocEsc.RunMode == Helpers.Device.DeviceHelper.DeviceRunMode.Loader)
                     {
                         //当前设备处于引导模式
                         if (this.ChkForceProductAddr.IsChecked)

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Link
+{
+    public partial class App : Application
+    {
+    }
+}
