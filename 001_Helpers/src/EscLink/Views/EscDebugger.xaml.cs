@@ -27,6 +27,11 @@ namespace EscLink.Views
             if (mainViewModel != null)
                 mainViewModel.IsEscDebuggerWindowClosing(true);
         }
+        private void DebugPlot_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            mainViewModel?.FactoryMonitorSelected.Command.Execute(e);
+        }
+
         private void DebugPlotUpdate()
         {
             DebugPlot.Dispatcher.BeginInvoke(new Action(() => DebugPlot.Items.Refresh()));

@@ -535,6 +535,7 @@ namespace Link.ViewModel
 
             BtnLogLoad = new BaseControl("加载日志") { Command = new RelayCommand(OnLoadLog) };
             HubLogger = new CanHubLogger();
+            LogChart = new BriroZo.PageWeb(this);
         }
 
         public void LogAppend(string info)
@@ -630,7 +631,20 @@ namespace Link.ViewModel
             dialog.Filter = "(*.dat Log文件)|*.dat";
             if (dialog.ShowDialog()==true)
             {
-                HubLogger.LoadFile(dialog.FileName);
+                HubLogger = new CanHubLogger();
+                try
+                {
+                    if (HubLogger.LoadFile(dialog.FileName) == (uint)CanHubLogger.ErrorType.NoError)
+                    {
+                        ShowLogChart();
+                        return;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    LogAppend(ex.Message);
+                }
+                WindowsNotify(Status.Warning, "日志文件解析失败:" + dialog.FileName);
             }
         }
 
