@@ -43,7 +43,7 @@ namespace EscLink.Tests
         }
 
         [Fact]
-        public void RequestWithHandlerGetsTheAnswer()
+        public async Task RequestWithHandlerGetsTheAnswer()
         {
             var done = new TaskCompletionSource<(PacketEvents, Packet)>();
             Assert.True(link.SendPacket(Request(GenericCmd.GetVersion, (e, p) => done.TrySetResult((e, p)), timeout: 2000), true));
@@ -55,35 +55,32 @@ namespace EscLink.Tests
             Thread.Sleep(50);
             pty.Far.Write(answer, 5, answer.Length - 5);
 
-            Assert.True(done.Task.Wait(3000));
-            var (e, p) = done.Task.Result;
+            var (e, p) = await done.Task.WaitAsync(TimeSpan.FromSeconds(3));
             Assert.Equal(PacketEvents.PacketAck, e);
             Assert.Equal((Addr.Device, PacketType.Ack, (byte)11), (p.Sender, p.Type, p.Length));
             Assert.Equal(new byte[] { 0x12, 0x34 }, p.RawData.Skip(7).Take(2));
         }
 
         [Fact]
-        public void SilentPeerGivesNotAckAfterRetries()
+        public async Task SilentPeerGivesNotAckAfterRetries()
         {
             var done = new TaskCompletionSource<PacketEvents>();
             link.SendPacket(Request(GenericCmd.Ping, (e, p) => done.TrySetResult(e), retry: 2, timeout: 100), true);
             for (int i = 0; i < 3; i++)
                 Assert.Equal(GenericCmd.Ping, pty.ReadPacket()[Field.Cmd]);
-            Assert.True(done.Task.Wait(3000));
-            Assert.Equal(PacketEvents.PacketNotAck, done.Task.Result);
+            Assert.Equal(PacketEvents.PacketNotAck, await done.Task.WaitAsync(TimeSpan.FromSeconds(3)));
             Assert.Throws<TimeoutException>(() => pty.ReadPacket(300));
         }
 
         [Fact]
-        public void AnswerFromAnotherCommandDoesNotCount()
+        public async Task AnswerFromAnotherCommandDoesNotCount()
         {
             var done = new TaskCompletionSource<PacketEvents>();
             link.SendPacket(Request(GenericCmd.Ping, (e, p) => done.TrySetResult(e), retry: 0, timeout: 400), true);
             pty.ReadPacket();
             byte[] other = Answer(GenericCmd.GetVersion);
             pty.Far.Write(other, 0, other.Length);
-            Assert.True(done.Task.Wait(3000));
-            Assert.Equal(PacketEvents.PacketNotAck, done.Task.Result);
+            Assert.Equal(PacketEvents.PacketNotAck, await done.Task.WaitAsync(TimeSpan.FromSeconds(3)));
         }
 
         [Fact]

@@ -57,7 +57,7 @@ namespace EscLink.Tests
         }
 
         [Fact]
-        public void UpdateInfoIsDownloadedAndRead()
+        public async Task UpdateInfoIsDownloadedAndRead()
         {
             int port = FreePort();
             using var listener = new HttpListener();
@@ -74,7 +74,7 @@ namespace EscLink.Tests
             var update = new UpdateHelper();
             update.SetUpdateSource($"http://127.0.0.1:{port}/release/update.xml");
             Assert.True(update.UpdateInfoFile());
-            serve.Wait();
+            await serve;
             Assert.Contains("2.1.0.0", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "update.xml")));
             Assert.True(update.ReadUpdateInfo());
             Assert.Equal("http://127.0.0.1/EscLink.zip", update.SoftwareUrl);
