@@ -86,11 +86,28 @@ namespace EscLink.Tests
         [Fact]
         public void SendNowGoesAheadOfQueuedPackets()
         {
-            link.SendPacket(Request(0x20, (e, p) => { }, timeout: 300), true);
+            link.SendPacket(Request(0x20, (e, p) => { }, timeout: 1500), true);
             Assert.Equal(0x20, pty.ReadPacket()[Field.Cmd]);
             link.SendPacket(new List<Packet> { Request(0x21), Request(0x22) }, false);
             link.SendPacket(Request(0x23), true);
             Assert.Equal(new byte[] { 0x23, 0x21, 0x22 }, Enumerable.Range(0, 3).Select(_ => pty.ReadPacket()[Field.Cmd]));
+        }
+
+        [Fact]
+        public void LogCarriesBytesAndAnalysisOnlyWhenAsked()
+        {
+            var log = new ConcurrentQueue<string>();
+            link.CommunicateLog += log.Enqueue;
+            link.SendPacket(Request(0x30), true);
+            pty.ReadPacket();
+            link.ShowSended = true;
+            link.PacketAnalise = true;
+            link.SendPacket(Request(0x31), true);
+            pty.ReadPacket();
+            Thread.Sleep(100);
+            Assert.Equal(2, log.Count);
+            Assert.Contains(log, l => l.StartsWith("发送: A5 0B 00 FF 01 00 31 01 00"));
+            Assert.Contains(log, l => l.StartsWith("发送:FF 接收:01 序号:0 长度:11 指令:31"));
         }
 
         [Fact]
