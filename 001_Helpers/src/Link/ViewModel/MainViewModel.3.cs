@@ -30,13 +30,10 @@ namespace Link.ViewModel
 {
     public partial class MainViewModel : ViewModelBase
     {
-
-
         public BaseControl PageDeviceInfo { get; set; }
         public BaseControl PageDeviceOnlineUpgrade{ get; set; }
         public BaseControl PageDeviceUpgrade{ get; set; }
         public BaseControl BtnLocalUpgrade { get; set; }
-
 
         public BaseControl BDLinkOnline { get; set; }
 
@@ -153,6 +150,7 @@ namespace Link.ViewModel
             {
                 if (CurrentLink.LinkType != LinkType.SerialPort)
                 {
+                    PingLink();
                     GetLinkDeviceInfo();
                 }
 
