@@ -405,7 +405,7 @@ namespace Link.ViewModel
             int position = 7;
             if (e == PacketEvents.PacketAck)
             {
-                LinkDeleteAll.IsEnabled = false;
+                LinkDeleteAll.IsEnabled = true;
                 try
                 {
                     DataType type = (DataType)BitConverter.ToChar(packet.RawData, position);
