@@ -22,15 +22,21 @@ namespace EscLink.Tests
             Assert.EndsWith("Example.xml", config.ScriptPath);
             Assert.Equal(new[] { "Version", "Spin", "END" }, config.ConfigList.Steps.Select(s => s.Name));
 
+            Assert.All(config.ConfigList.Steps, s => Assert.NotEmpty(s.Actions[0].Datas));
+            Assert.All(config.ConfigList.Steps.SelectMany(s => s.Actions).Where(a => a.Datas.Count > 0), a => Assert.True(a.WaitResponse));
+            var stop = config.ConfigList.Steps[2].Actions[1];
+            Assert.Equal(("SetPPM", "1000"), (stop.Cmd, stop.Params[0].Value));
+
             var spin = config.ConfigList.Steps[1];
             Assert.Equal((1, 3, "PPM,Voltage"), (spin.Index, spin.Repeat, spin.Title));
-            Assert.Equal(new[] { ActionType.Ctrl, ActionType.Ctrl, ActionType.Read }, spin.Actions.Select(a => a.Type));
-            var status = spin.Actions[2];
+            Assert.Equal(new[] { ActionType.Read, ActionType.Ctrl }, spin.Actions.Select(a => a.Type));
+            var status = spin.Actions[0];
             Assert.Equal(("0x01", "0x10", true, 100, 3), (status.Addr, status.Cmd, status.WaitResponse, status.Timeout, status.Retry));
             var voltage = status.Datas[1];
             Assert.Equal(("Voltage", 9, 2, "uint16", "avg", "range", "1000", "6000"),
                 (voltage.Name, voltage.Offset, voltage.Length, voltage.Type, voltage.Function, voltage.ConditionString, voltage.Min, voltage.Max));
-            Assert.Equal(("ppm", "ushort", "1200"), (spin.Actions[0].Params[0].Name, spin.Actions[0].Params[0].Type, spin.Actions[0].Params[0].Value));
+            var start = config.ConfigList.Steps[0].Actions[1];
+            Assert.Equal(("ppm", "ushort", "1200"), (start.Params[0].Name, start.Params[0].Type, start.Params[0].Value));
             Assert.True(config.ConfigList.Steps[2].Ignore);
 
             Assert.Equal(new[] { "读取版本", "写入PI" }, config.ConfigList.Packets.Select(p => p.Name));
@@ -138,10 +144,10 @@ namespace EscLink.Tests
             Assert.Null(config.FindStepByName("nothing"));
 
             config.ConfigList.Steps[0].Result = true;
-            config.ConfigList.Steps[1].Actions[2].Datas[0].TestValues.Add(1);
+            config.ConfigList.Steps[1].Actions[0].Datas[0].TestValues.Add(1);
             config.ClearResults();
             Assert.Null(config.ConfigList.Steps[0].Result);
-            Assert.Empty(config.ConfigList.Steps[1].Actions[2].Datas[0].TestValues);
+            Assert.Empty(config.ConfigList.Steps[1].Actions[0].Datas[0].TestValues);
         }
 
         [Fact]

@@ -101,7 +101,7 @@ namespace Link.ViewModel
             sfd.FileName = sn;
             if (sfd.ShowDialog() == true)
             {
-                File.Copy(ChartLogFileFullName, sfd.FileName);
+                File.Copy(ChartLogDir + "\\" + sn, sfd.FileName);
                 WindowsNotify(Status.Succeess, "记录已保存" + Environment.NewLine + sfd.FileName);
             }
         }

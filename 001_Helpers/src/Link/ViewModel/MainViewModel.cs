@@ -759,6 +759,8 @@ namespace Link.ViewModel
 
             var NormalColor = gridLineColorConverter.ConvertFromInvariantString("#FFFFFFFF") as System.Windows.Media.Brush;
             var RedColor = gridLineColorConverter.ConvertFromInvariantString("#FFFA5A57") as System.Windows.Media.Brush;
+            NormalColor.Freeze();
+            RedColor.Freeze();
             this.DevicePlot.SetDataLengthLimit(10000);
             while (true)
             {
