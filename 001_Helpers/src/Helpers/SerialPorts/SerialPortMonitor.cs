@@ -24,7 +24,6 @@ namespace Helpers.SerialPorts
             {
                 return;
             }
-            ports = SerialPortHelper.GetSerialPortList();
             thread = new Thread(() =>
             {
                 while (true)

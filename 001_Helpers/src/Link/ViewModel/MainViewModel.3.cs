@@ -353,6 +353,7 @@ namespace Link.ViewModel
                         }
                     }
                 }
+                LinkHwVer.Content = linkHw;
                 LinkAppVer.Content = appVer;
                 LinkSN.Content = sn;
                 if (DebugOption.PacketAnalyze)
@@ -379,7 +380,7 @@ namespace Link.ViewModel
         private void GetLinkFirmwareList()
         {
             FirmwareListState = FirmwareList.FirmwareListState.GetAll;
-            GetLinkFirmwareInfo((byte)DataType.App, 0);
+            GetLinkFirmwareInfo(2, 0);
         }
 
         /// <summary>
@@ -504,7 +505,7 @@ namespace Link.ViewModel
             PktList.Add(packet);
             for (int i = 0; i < 16; i++)
             {
-                byte[] param = new byte[] { (byte)DataType.App, (byte)i };
+                byte[] param = new byte[] { 2, (byte)i };
 
                 Packet packet1 = new Packet();
                 packet1.Handler = Handler_GetLinkDeviceInfo;

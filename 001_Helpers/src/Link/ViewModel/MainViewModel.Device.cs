@@ -280,7 +280,7 @@ namespace Link.ViewModel
         private bool OpenFirmware(Devices.Upgrade.DeviceUpgrade upgrade)
         {
             OpenFileDialog dialog = new OpenFileDialog();
-            dialog.Filter = "固件(*.epk;*.bin)|*.epk;*.bin";
+            dialog.Filter = DebugOption.isEnable ? "固件(*.epk;*.bin)|*.epk;*.bin" : "固件(*.epk)|*.epk";
             if (dialog.ShowDialog() != true)
             {
                 return false;
