@@ -513,6 +513,7 @@ namespace Link.ViewModel
         public BaseControl TxtDebugData { get; set; } = null;
         public BaseControl BtnDebugSend { get; set; } = null;
         public BaseControl BtnLogLoad { get; set; } = null;
+        public BaseControl BtnLogExportCsv { get; set; } = null;
         public CanHubLogger HubLogger { get; set; } = null;
         public void LoggerInit()
         {
@@ -534,6 +535,7 @@ namespace Link.ViewModel
             BtnDebugSend = new BaseControl("发送") { Command = new RelayCommand(OnDebugSend), Visibility = Visibility.Collapsed };
 
             BtnLogLoad = new BaseControl("加载日志") { Command = new RelayCommand(OnLoadLog) };
+            BtnLogExportCsv = new BaseControl("导出CSV") { Command = new RelayCommand(OnLogExportCsv) };
             HubLogger = new CanHubLogger();
             LogChart = new BriroZo.PageWeb(this);
         }
