@@ -51,6 +51,7 @@ namespace EscLink.Tests
             byte[] request = pty.ReadPacket();
             Assert.Equal(GenericCmd.GetVersion, request[Field.Cmd]);
             byte[] answer = Answer(GenericCmd.GetVersion, 0x12, 0x34);
+            pty.Far.Write(new byte[] { 0x00, 0xF0 }, 0, 2); // 杂散字节: 非包头, 其后一字节不是长度
             pty.Far.Write(answer, 0, 5);
             Thread.Sleep(50);
             pty.Far.Write(answer, 5, answer.Length - 5);

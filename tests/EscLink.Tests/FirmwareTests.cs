@@ -56,7 +56,8 @@ namespace EscLink.Tests
         {
             byte[] app = Enumerable.Range(0, 512).Select(i => (byte)i).ToArray();
             var upgrade = new DeviceUpgrade();
-            Assert.True(upgrade.OpenEpkPacket(BuildEpk(app, 0x01020304, "ESC.40A")));
+            string path = BuildEpk(app, 0x01020304, "ESC.40A");
+            Assert.True(upgrade.OpenEpkPacket(path));
             Assert.True(upgrade.Available);
             Assert.Equal(app, upgrade.NewApp.AppData);
             Assert.Equal(0x01020304u, upgrade.NewApp.AppVer);
@@ -79,6 +80,10 @@ namespace EscLink.Tests
             Assert.Equal("ESC.40A", Encoding.UTF8.GetString(upgrade.LinkSetFwInfoPacket.RawData, 13, 7));
 
             Assert.False(upgrade.CreatUpgradePacket(Addr.Host, Addr.Device, 1, 1, 32 + 9, ref upgrade));
+
+            var firm = new global::Firmware.Decrypt.FirmwareDecrypt();
+            Assert.True(firm.DecryptEpk(path) && firm.DecryptEpk(path));
+            Assert.Equal(new FileInfo(path).Length, firm.EpkPacket.Count);
         }
 
         [Fact]
@@ -106,6 +111,8 @@ namespace EscLink.Tests
             Assert.All(upgrade.NewApp.AppData.Skip(300), b => Assert.Equal(0xFF, b));
             Assert.Equal(0x11, upgrade.NewApp.AppData[299]);
             Assert.Equal(Crc.CalcXmodemCrc(upgrade.NewApp.AppData.ToArray(), 512), upgrade.NewApp.AppCrc);
+            Assert.True(upgrade.CreatUpgradePacket(Addr.Host, Addr.Device, (byte)DataType.App, 1, 64 + 9, ref upgrade));
+            Assert.Equal(8, upgrade.DataPackets.Count);
         }
     }
 }

@@ -45,6 +45,7 @@ namespace EscLink.Tests
 
             Assert.Equal(224, ProtocolHelper.FastUnpack(good.Take(5).ToArray(), 0, ref back));
             Assert.Equal(226, ProtocolHelper.FastUnpack(good.Take(good.Length - 1).ToArray(), 0, ref back));
+            Assert.Equal(0, ProtocolHelper.FastUnpack(new byte[] { 0x00, 0x11 }.Concat(good).ToArray(), 2, ref back));
         }
 
         [Fact]

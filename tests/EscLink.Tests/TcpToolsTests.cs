@@ -8,20 +8,30 @@ namespace EscLink.Tests
 {
     public class TcpToolsTests
     {
-        [Fact]
-        public async Task ServerAndClientExchangeAMessageEachWay()
+        static ushort FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             ushort port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
 
+        static TaskCompletionSource<string> Messages(out TcpUtils.DelegateTcpEventHandler handler)
+        {
+            var got = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            handler = m => { if (m.Event == TcpUtils.TcpEvent.Message) got.TrySetResult(Encoding.UTF8.GetString(m.Message.ToArray())); };
+            return got;
+        }
+
+        [Fact]
+        public async Task ServerAndClientExchangeAMessageEachWay()
+        {
+            ushort port = FreePort();
             var server = new TcpUtils.TcpServerTool();
             var client = new TcpUtils.TcpClientTool();
-            var atServer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var atClient = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            server.EventHandler = m => { if (m.Event == TcpUtils.TcpEvent.Message) atServer.TrySetResult(Encoding.UTF8.GetString(m.Message.ToArray())); };
-            client.EventHandler = m => { if (m.Event == TcpUtils.TcpEvent.Message) atClient.TrySetResult(Encoding.UTF8.GetString(m.Message.ToArray())); };
+            var atServer = Messages(out server.EventHandler);
+            var atClient = Messages(out client.EventHandler);
 
             Assert.True(server.Start("127.0.0.1", port));
             try
@@ -37,6 +47,55 @@ namespace EscLink.Tests
             finally
             {
                 server.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task RestartedServerReceives()
+        {
+            ushort port = FreePort();
+            var server = new TcpUtils.TcpServerTool();
+            Assert.True(server.Start("127.0.0.1", port));
+            server.Stop();
+            Assert.True(server.Start("127.0.0.1", port));
+            try
+            {
+                var atServer = Messages(out server.EventHandler);
+                using var peer = new TcpClient("127.0.0.1", port);
+                peer.GetStream().Write(Encoding.UTF8.GetBytes("hello"));
+                Assert.Equal("hello", await atServer.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task ClosedClientConnectsAgainAndReceives()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ushort port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            var client = new TcpUtils.TcpClientTool();
+            client.Close();
+            try
+            {
+                Assert.True(client.Connect("127.0.0.1", port));
+                (await listener.AcceptTcpClientAsync()).Dispose();
+                client.Close();
+                client.Close();
+
+                var atClient = Messages(out client.EventHandler);
+                Assert.True(client.Connect("127.0.0.1", port));
+                using var peer = await listener.AcceptTcpClientAsync();
+                peer.GetStream().Write(Encoding.UTF8.GetBytes("again"));
+                Assert.Equal("again", await atClient.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+                client.Close();
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }

@@ -569,7 +569,7 @@ namespace PlotViewModel
                     // 超出长度后，删除最前面的点
                     if(s.Points.Count > DataLengthLimit)
                     {
-                        s.Points.RemoveAt(0);
+                        s.Points.RemoveRange(0, System.Math.Min(values.Count, s.Points.Count));
                     }
 
                     List<DataPoint> points = new List<DataPoint>();

@@ -11,7 +11,7 @@ namespace UsbHid
 		public int cbSize;
 		public Guid interfaceClassGuid;
 		public int flags;
-		public int reserved;
+		public IntPtr reserved;
 	}
 
 	[StructLayout(LayoutKind.Sequential)]

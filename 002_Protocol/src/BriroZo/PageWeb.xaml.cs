@@ -49,7 +49,14 @@ namespace BriroZo
         private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (!this.IsLoaded) return;
-            this.Web.InvokeScript("SetSize", (int)(ActualWidth * 0.97), (int)(ActualHeight * 0.97));
+            try
+            {
+                this.Web.InvokeScript("SetSize", (int)(ActualWidth * 0.97), (int)(ActualHeight * 0.97));
+            }
+            catch (Exception)
+            {
+                // 页面尚未加载完成
+            }
         }
 
         public bool WebInvokeScript(string cmd, params object[] args)

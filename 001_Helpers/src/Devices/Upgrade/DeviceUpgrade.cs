@@ -243,7 +243,7 @@ namespace Devices.Upgrade
                     Array.Copy(Encoding.UTF8.GetBytes(major), 0, majorbytes, 0, major.Length);
                     Array.Copy(majorbytes, 0, data, offset, majorbytes.Length);
                     offset += majorbytes.Length;
-                    string minor = Upgrade.NewApp.HwMinor;
+                    string minor = Upgrade.NewApp.HwMinor ?? "";
                     if (minor.Length > 16)
                     {
                         minor = minor.Substring(0, 16);

@@ -40,10 +40,17 @@ namespace EscLink.Views
         {
             if (!this.IsLoaded)
                 return;
-            Web.InvokeScript("SetSize", new object[] {
-                (int)this.ActualWidth,
-                (int)this.ActualHeight
-            });
+            try
+            {
+                Web.InvokeScript("SetSize", new object[] {
+                    (int)this.ActualWidth,
+                    (int)this.ActualHeight
+                });
+            }
+            catch (Exception)
+            {
+                // 页面尚未加载完成
+            }
         }
 
         public bool WebInvokeScript(string cmd, params Object[] args)

@@ -134,6 +134,7 @@ namespace Firmware.Decrypt
                 {
                     EncPackets.Clear();
                     Firmwares.Clear();
+                    EpkPacket.Clear();
                     using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
                     {
                         int idx = 0;

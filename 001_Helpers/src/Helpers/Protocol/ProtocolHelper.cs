@@ -198,7 +198,7 @@ namespace Helpers.Protocol
                 if (header == PacketHeader && len <= PacketLengthMax && version == 0)
                 {
                     packetChecksum = (ushort)((data[offset + len - 2] << 8) | data[offset + len - 1]);
-                    calcChecksum = Crc.CalcXmodemCrc(data, len - 2);
+                    calcChecksum = Crc.CalcXmodemCrc(data, offset, len - 2);
                     if (calcChecksum == packetChecksum)
                     {
                         long index = offset + 1;

@@ -101,7 +101,11 @@ namespace Link.ViewModel
             sfd.FileName = sn;
             if (sfd.ShowDialog() == true)
             {
-                File.Copy(ChartLogDir + "\\" + sn, sfd.FileName);
+                string from = ChartLogDir + "\\" + sn;
+                if (!string.Equals(Path.GetFullPath(from), Path.GetFullPath(sfd.FileName), StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Copy(from, sfd.FileName, true);
+                }
                 WindowsNotify(Status.Succeess, "记录已保存" + Environment.NewLine + sfd.FileName);
             }
         }
@@ -433,19 +437,19 @@ namespace Link.ViewModel
                     index += 2;
                     System.Array.Clear(updateData, 0, updateData.Length);
                     System.Array.Copy(packet.RawData, index, updateData, 0, 3);
-                    focStatus.RPM_Target = (System.BitConverter.ToUInt32(updateData, 0)) / 10.0f;
+                    focStatus.RPM_Target = ((System.BitConverter.ToInt32(updateData, 0) << 8) >> 8) / 10.0f;
                     index += 3;
                     System.Array.Clear(updateData, 0, updateData.Length);
                     System.Array.Copy(packet.RawData, index, updateData, 0, 3);
-                    focStatus.RPM = (System.BitConverter.ToUInt32(updateData, 0)) / 10.0f;
+                    focStatus.RPM = ((System.BitConverter.ToInt32(updateData, 0) << 8) >> 8) / 10.0f;
                     index += 3;
                     focStatus.Voltage = System.BitConverter.ToUInt16(packet.RawData, index) / 100.0f;
                     index += 2;
-                    focStatus.Current = System.BitConverter.ToUInt16(packet.RawData, index) / 10.0f;
+                    focStatus.Current = System.BitConverter.ToInt16(packet.RawData, index) / 10.0f;
                     index += 2;
-                    focStatus.TMos = System.BitConverter.ToUInt16(packet.RawData, index) / 10.0f;
+                    focStatus.TMos = System.BitConverter.ToInt16(packet.RawData, index) / 10.0f;
                     index += 2;
-                    focStatus.TCap = System.BitConverter.ToUInt16(packet.RawData, index) / 10.0f;
+                    focStatus.TCap = System.BitConverter.ToInt16(packet.RawData, index) / 10.0f;
                     index += 2;
                     focStatus.reserve = System.BitConverter.ToUInt16(packet.RawData, index);
                     index += 2;
@@ -853,8 +857,8 @@ namespace Link.ViewModel
         {
             var tx = new Packet();
             tx.Handler = ScriptPacketHandler;
-            tx.Retry = 0;
-            tx.Timeout = 100;
+            tx.Retry = retry;
+            tx.Timeout = timeout;
             ProtocolHelper.CreatPacket(Addr.Host, receiver, 0, cmd, NeedAck.NotAck, ref tx);
             SendPacket(tx, true);
             return true;

@@ -446,7 +446,7 @@ namespace Link.ViewModel
                             Array.Clear(firmwareMajorArray, 0, firmwareMajorArray.Length);
                             Array.Copy(packet.RawData, position, firmwareMajorArray, 0, 17);
                             string FWMajor = Encoding.UTF8.GetString(firmwareMajorArray);
-                            FWMajor = FWMajor.Substring(0, FWMajor.IndexOf("."));
+                            FWMajor = FWMajor.Split('.', '\0')[0];
                             LinkFirmwareList[index].HwMajor = FWMajor;
                             position += 17;
                             byte[] firmwareMinor = new byte[17];
@@ -573,7 +573,7 @@ namespace Link.ViewModel
                 }
                 else
                 {
-                    WindowsNotify(Status.Succeess, "删除失败");
+                    WindowsNotify(Status.Error, "删除失败");
                     LogAppend("删除失败：" + FirmwareListSelectIndex.ToString());
                 }
                 GetLinkFirmwareList();

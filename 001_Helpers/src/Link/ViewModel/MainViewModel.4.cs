@@ -293,7 +293,7 @@ namespace Link.ViewModel
                     {
                         packetLimit = 61;
                     }
-                    else
+                    else if (!IsDownloadToLink)
                     {
                         packetLimit = (uint)deviceUpgrade.PacketLimit;
                     }
@@ -313,6 +313,8 @@ namespace Link.ViewModel
                         LogAppend("firmware creat error!");
                     return;
                 }
+                DeviceUpgrade_Error(true, "固件与设备硬件不匹配");
+                return;
             }
             DeviceUpgrade_Error(true, "设备未响应：Version Check");
         }

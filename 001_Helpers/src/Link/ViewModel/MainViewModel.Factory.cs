@@ -186,10 +186,12 @@ namespace Link.ViewModel
                         if (string.IsNullOrEmpty(TxtConverterLeft.Content))
                         {
                             WindowsNotify(Status.Warning, "左边值不能为空");
+                            return;
                         }
                         if (false == TestConfigration.TestConfig.StringToBytes(TxtConverterLeft.Content, fmt, ref res))
                         {
                             WindowsNotify(Status.Warning, "转换失败");
+                            return;
                         }
                         foreach (byte b in res)
                         {
@@ -325,6 +327,7 @@ namespace Link.ViewModel
             LinkCommiunicate.PauseUnpack = true;
             BtnRecordEnable.IsEnabled = false;
             this.ChkStopAutoDetec.IsChecked = true;
+            PlotTimeOut = 0;
             PlotTimer.Start();
         }
 

@@ -133,10 +133,10 @@ namespace Link.ViewModel
 
                                 if (status == ActionStatus.Excute)
                                 {
-                                    ScriptSendPacket(Addr.Link, 0xB0, BitConverter.GetBytes(value), 0, 2, 0);
                                     waitResponse.IsWaitResponse = true;
                                     waitResponse.Cmd = 0xB0;
                                     waitResponse.ResponseEvent.Reset();
+                                    ScriptSendPacket(Addr.Link, 0xB0, BitConverter.GetBytes(value), 0, 2, 0);
                                     status = ActionStatus.WaitResponse;
                                     LogAppend($"设置PPM输出：{value}us");
 
@@ -217,10 +217,10 @@ namespace Link.ViewModel
 
                                             if (status == ActionStatus.Excute)
                                             {
-                                                ScriptSendPacket(Addr.Link, 0xB0, BitConverter.GetBytes((ushort)tmpppm), 0, 2, 0);
                                                 waitResponse.IsWaitResponse = true;
                                                 waitResponse.Cmd = 0xB0;
                                                 waitResponse.ResponseEvent.Reset();
+                                                ScriptSendPacket(Addr.Link, 0xB0, BitConverter.GetBytes((ushort)tmpppm), 0, 2, 0);
                                                 status = ActionStatus.WaitResponse;
                                                 LogAppend($"设置PPM输出：{tmpppm}us");
 
@@ -387,6 +387,12 @@ namespace Link.ViewModel
                             }
 
                             bool sendret = false;
+                            if (action.WaitResponse)
+                            {
+                                waitResponse.Cmd = Convert.ToByte(cmd);
+                                waitResponse.ResponseEvent.Reset();//ResponseEvent_Ack状态必须复位
+                                waitResponse.IsWaitResponse = true;//标记进入等待响应状态
+                            }
                             if (bytes.Count > 0)
                             {
                                 sendret = this.ScriptSendPacket(Convert.ToByte(addr), Convert.ToByte(cmd), bytes.ToArray(), 0, bytes.Count, 0, 100);
@@ -400,9 +406,6 @@ namespace Link.ViewModel
                             {
                                 if (action.WaitResponse)
                                 {
-                                    waitResponse.Cmd = Convert.ToByte(cmd);
-                                    waitResponse.ResponseEvent.Reset();//ResponseEvent_Ack状态必须复位
-                                    waitResponse.IsWaitResponse = true;//标记进入等待响应状态
                                     status = ActionStatus.WaitResponse;
                                 }
                                 else
@@ -528,14 +531,14 @@ namespace Link.ViewModel
                         if (this.TestConfigItem.DataJudge(data))
                         {
                             data.Result = true;
-                            LogAppend($"TestValue = {data.TestValue.ToString()}, PASS");
+                            LogAppend($"TestValue = {data.TestValue ?? "null"}, PASS");
                         }
                         else
                         {
                             data.Result = false;
                             action.Result = false;
                             step.Result = false;
-                            LogAppend($"TestValue = {data.TestValue.ToString()}, FAIL");
+                            LogAppend($"TestValue = {data.TestValue ?? "null"}, FAIL");
                             break;
                         }
                     }
@@ -566,7 +569,7 @@ namespace Link.ViewModel
         {
             if (step.Actions.Count > 0)
             {
-                for (int rowIndex = 0; rowIndex < step.Actions[0].Datas[0].TestValues.Count; rowIndex++)
+                for (int rowIndex = 0; rowIndex < (step.Actions.SelectMany(a => a.Datas).FirstOrDefault()?.TestValues.Count ?? 0); rowIndex++)
                 {
                     string line = rowIndex.ToString() + ",";
                     foreach (var action in step.Actions)

@@ -256,6 +256,7 @@ namespace Link.ViewModel
         public Control.BaseControl TxtFocAcceleration { get; set; }
         public Control.BaseControl TxtFocPpmErrCnt { get; set; }
         public Control.BaseControl TxtFocCommErrCnt { get; set; }
+        public Control.BaseControl TxtFocErrorInfo { get; set; }
         public Control.BaseControl CheckRecordToFile { get; set; }
         public Control.BaseControl BtnPlotClear { get; set; }
         public Control.BaseControl RadioControlGroup { get; set; }
@@ -532,7 +533,7 @@ namespace Link.ViewModel
                 Content = "无",
                 IsReadOnly = true
             };
-            this.TxtFocPhaseCurrent = new Control.BaseControl("错误信息")
+            this.TxtFocErrorInfo = new Control.BaseControl("错误信息")
             {
                 Content = "无",
                 IsReadOnly = true

@@ -306,7 +306,7 @@ namespace Model.Commiunicate
                         used = packet.Length;
                         Dispatch(packet);
                     }
-                    else if (unpack.State == UnpackStatus.ErrorLength
+                    else if ((unpack.State == UnpackStatus.ErrorLength && unpack.Buf[0] == ProtocolHelper.PacketHeader)
                         || (unpack.State == UnpackStatus.NotEnough && unpack.Offset < ProtocolHelper.PacketControlFieldLength))
                     {
                         break;

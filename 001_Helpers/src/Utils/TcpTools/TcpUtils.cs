@@ -82,6 +82,7 @@ namespace Utils.TcpTools
             private bool ListenerStart( IPEndPoint iPEndPoint)
             {
                 IsListening = false;
+                ReceiveTaskCts = new CancellationTokenSource();
                 try
                 {
                     Listener = new TcpListener(iPEndPoint);
@@ -339,6 +340,7 @@ namespace Utils.TcpTools
                     tcpClient.Connect(ipEndPoint);
                     IsConnected = true;
                     LogAppend("启动客户端接收线程");
+                    ReceiveTaskCts = new CancellationTokenSource();
                     Task.Factory.StartNew(() => ReceiveHandler(tcpClient), ReceiveTaskCts.Token);
                 }
                 catch (Exception ex)
@@ -386,9 +388,10 @@ namespace Utils.TcpTools
             {
                 NetworkStream networkStream;
                 Byte[] buffer = new Byte[2048];
+                CancellationToken token = ReceiveTaskCts.Token;
                 LogAppend("客户端接收线程已启动");
 
-                while (!ReceiveTaskCts.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
@@ -432,10 +435,10 @@ namespace Utils.TcpTools
             public void Close()
             {
                 IsConnected = false;
-                LogAppend("连接已关闭：" + tcpClient.Client.RemoteEndPoint.ToString());
+                LogAppend("连接已关闭：" + tcpClient.Client?.RemoteEndPoint?.ToString());
                 TcpMessage msg = new TcpMessage();
                 msg.Event = TcpEvent.DisConnect;
-                msg.EndPoint = tcpClient.Client.RemoteEndPoint;
+                msg.EndPoint = tcpClient.Client?.RemoteEndPoint;
                 EventHandler?.Invoke(msg);
                 ReceiveTaskCts.Cancel();
                 tcpClient.Close();
