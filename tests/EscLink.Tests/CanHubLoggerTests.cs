@@ -95,6 +95,7 @@ namespace EscLink.Tests
             var logger = new CanHubLogger();
             Assert.Equal((uint)CanHubLogger.ErrorType.NotLogFile, logger.LoadFile(Write(Header(0xF1, CanHubLogger.LOG_VERSION))));
             Assert.Equal((uint)CanHubLogger.ErrorType.VersionError, logger.LoadFile(Write(Header(CanHubLogger.FILE_TYPE_LOG, 0x00010002))));
+            Assert.NotEqual((uint)CanHubLogger.ErrorType.NoError, logger.LoadFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dat")));
             Assert.False(logger.ExportToCsv(Path.GetTempFileName()));
         }
     }

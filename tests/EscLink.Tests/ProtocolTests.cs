@@ -72,6 +72,10 @@ namespace EscLink.Tests
             Assert.Equal((0xFF, 0x01, 2, 0x10, 11, 0x02), (back.Sender, back.Reciever, back.Index, back.Cmd, back.Length, back.Ctrl));
             Assert.Equal(new byte[] { 9, 8 }, back.Data.Skip(7).Take(2).ToArray());
 
+            Assert.Equal(0, global::Protocol.Utils.UnPacket(new byte[] { 0x00, 0x11 }.Concat(raw).ToArray(), 2, ref back));
+            Assert.Equal(226, global::Protocol.Utils.UnPacket(raw.Take(4).ToArray(), 0, ref back));
+            Assert.Equal(226, global::Protocol.Utils.UnPacket(raw, raw.Length - 4, ref back));
+
             raw[8] ^= 1;
             Assert.Equal(228, global::Protocol.Utils.UnPacket(raw, 0, ref back));
         }

@@ -32,7 +32,7 @@ namespace Protocol
                     {
                         UInt16 i_src = Convert.ToUInt16(index);
                         UInt16 i_dst = Convert.ToUInt16(e.Index);
-                        if( i_src == i_dst)
+                        if( e.Index != null && i_src == i_dst)
                         {
                             Events.Remove(e);
                         }

@@ -142,18 +142,22 @@ namespace Protocol
         public static Int32 UnPacket(Byte[] data, Int64 offset, ref Packet packet)
         {
             UInt16 crc;
+            if (data.Length - offset < PACKET_CTRL_FIELD_LEN)
+            {
+                return 226;
+            }
             Byte header = data[offset];
             Byte pktLen = data[offset + 1];
             Byte pktVer = (byte)((data[offset + 5] >> 6) & 0x03);
 
-            if (data.Length < PACKET_CTRL_FIELD_LEN || ((offset + pktLen) > data.Length))
+            if ((offset + pktLen) > data.Length)
             {
                 return 226;
             }
-            if (header == PACKET_HEADER && pktLen <= DEFAULT_MAX_PACKET_LEN && pktVer == PACKET_VERSION)
+            if (header == PACKET_HEADER && pktLen >= PACKET_CTRL_FIELD_LEN && pktLen <= DEFAULT_MAX_PACKET_LEN && pktVer == PACKET_VERSION)
             {
                 UInt16 srcCrc = (UInt16)(data[offset + pktLen - 2] << 8 | (UInt16)data[offset + pktLen - 1]);
-                crc = Crc.CalcXmodemCrc(data, pktLen - 2);
+                crc = Crc.CalcXmodemCrc(data, offset, pktLen - 2);
                 if (crc == srcCrc)
                 {
                     Int64 index = offset + 1;
@@ -195,7 +199,7 @@ namespace Protocol
             sentence += " DATA:" ;
             if (packet.Length - 9 != 0)
             {
-                for (int i = 0; i < packet.Length - PACKET_CTRL_FIELD_LEN; i++)
+                for (int i = 0; i < packet.Length - (int)PACKET_CTRL_FIELD_LEN; i++)
                 {
                     sentence += packet.Data[7 + i].ToString("X2") + " ";
                 }

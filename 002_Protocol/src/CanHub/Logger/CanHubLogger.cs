@@ -242,6 +242,10 @@ namespace CanHub.Logger
                 }
                 ParseLogDataItem();
             }
+            else
+            {
+                return (uint)ErrorType.NotLogFile;
+            }
             logFile.isVaild = true;
             return (uint)ErrorType.NoError;
         }
