@@ -23,8 +23,9 @@ namespace Helpers.SerialPorts
                 try
                 {
                     using (var searcher = new ManagementObjectSearcher("SELECT Caption, PNPDeviceID FROM Win32_PnPEntity WHERE Caption LIKE '%(COM%'"))
+                    using (ManagementObjectCollection results = searcher.Get())
                     {
-                        foreach (ManagementBaseObject obj in searcher.Get())
+                        foreach (ManagementBaseObject obj in results)
                         {
                             string caption = obj["Caption"]?.ToString() ?? "";
                             string id = obj["PNPDeviceID"]?.ToString() ?? "";
@@ -37,6 +38,7 @@ namespace Helpers.SerialPorts
                                     desc.PID = HexField(id, "PID_");
                                 }
                             }
+                            obj.Dispose();
                         }
                     }
                 }

@@ -542,7 +542,7 @@ namespace Link.ViewModel
                 }
                 catch
                 {
-
+                    return;
                 }
                 TxtFocVsFactor.Content = (focStatus.VsFactor.ToString("F1") + " %").PadRight(13);
                 TxtFocPhaseCurrent.Content = (focStatus.PhaseCurrent.ToString("F1") + " A").PadRight(11);

@@ -329,7 +329,7 @@ namespace Link.ViewModel
                 }
 
                 position += 16;
-                string sn = Encoding.UTF8.GetString(packet.RawData, position, 10);
+                string sn = Encoding.UTF8.GetString(packet.RawData, position, 10).Replace("\0", "");
                 position += 10;
 
                 uint boot = BitConverter.ToUInt32(packet.RawData, position);

@@ -583,7 +583,7 @@ namespace Link.ViewModel
                 }
                 catch
                 {
-
+                    WindowsNotify(Status.Warning, "无法将日志写入:" + dialog.FileName + "，文件可能被占用");
                 }
             }
         }
@@ -597,10 +597,18 @@ namespace Link.ViewModel
             {
                 addr = addr.Trim();
                 addr = addr.Replace("0x", "");
-                byte caddr = Convert.ToByte(addr, 16);
+                if (!byte.TryParse(addr, System.Globalization.NumberStyles.HexNumber, null, out byte caddr))
+                {
+                    WindowsNotify(Status.Warning, "无法转换地址段，请检查输入");
+                    return;
+                }
                 cmd = cmd.Trim();
                 cmd = cmd.Replace("0x", "");
-                byte ccmd = Convert.ToByte(cmd, 16);
+                if (!byte.TryParse(cmd, System.Globalization.NumberStyles.HexNumber, null, out byte ccmd))
+                {
+                    WindowsNotify(Status.Warning, "无法转换命令段，请检查输入");
+                    return;
+                }
 
                 List<byte> buffer = new List<byte>();
                 Converter.HexStringToBytes(data, ref buffer);

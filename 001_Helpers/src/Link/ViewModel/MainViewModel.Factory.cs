@@ -203,15 +203,18 @@ namespace Link.ViewModel
                         if (string.IsNullOrEmpty(TxtConverterRight.Content))
                         {
                             WindowsNotify(Status.Warning, "右边值不能为空");
+                            return;
                         }
                         if (LinkUtils.Converter.HexStringToBytes(TxtConverterRight.Content, ref res) <= 0)
                         {
                             WindowsNotify(Status.Warning, "字节转换失败");
+                            return;
                         }
 
                         if (false == TestConfigration.TestConfig.ArrayToObject(res.ToArray(), 0, res.Count, fmt, ref value))
                         {
                             WindowsNotify(Status.Warning, "数据转换失败");
+                            return;
                         }
                         TxtConverterLeft.Content = value.ToString();
                         break;

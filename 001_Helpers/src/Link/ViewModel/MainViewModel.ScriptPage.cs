@@ -117,9 +117,9 @@ namespace Link.ViewModel
                     if (this.CurrentLink.LinkType == Model.LinkDevice.LinkType.LinkPro)
                     {
                         object ppmvalue = null;
-                        if (false == TestConfigItem.GetParamValue(action.Params[0], ref ppmvalue))
+                        if (action.Params.Count == 0 || false == TestConfigItem.GetParamValue(action.Params[0], ref ppmvalue))
                         {
-                            LogAppend($"转换参数失败：{action.Params[0].Value}");
+                            LogAppend($"转换参数失败：{action.Params.FirstOrDefault()?.Value}");
                             return false;
                         }
                         else
@@ -129,10 +129,9 @@ namespace Link.ViewModel
                             int retry = 0;
                             while (true)
                             {
-                                retry++;
-
                                 if (status == ActionStatus.Excute)
                                 {
+                                    retry++;
                                     waitResponse.IsWaitResponse = true;
                                     waitResponse.Cmd = 0xB0;
                                     waitResponse.ResponseEvent.Reset();
@@ -213,10 +212,9 @@ namespace Link.ViewModel
                                         int retry = 0;
                                         while (true)
                                         {
-                                            retry++;
-
                                             if (status == ActionStatus.Excute)
                                             {
+                                                retry++;
                                                 waitResponse.IsWaitResponse = true;
                                                 waitResponse.Cmd = 0xB0;
                                                 waitResponse.ResponseEvent.Reset();

@@ -841,7 +841,7 @@ namespace Link.ViewModel
                                     lastCalcFpsTime = DateTime.Now;
                                 }
                                 bool isNeedCache;
-                                if (Math.Abs(DateTime.Now.Millisecond - lastDataTime.Millisecond) < 50)
+                                if ((DateTime.Now - lastDataTime).TotalMilliseconds < 50)
                                 {//缓存数据
                                     isNeedCache = false;
                                 }
