@@ -143,6 +143,10 @@ namespace Utils.TcpTools
                 {
                     return;
                 }
+                catch (SocketException)
+                {
+                    return;
+                }
                 ClientList.Add(client);
                 LogAppend($"客户端连接:{client.Client.RemoteEndPoint.ToString()}");
                 TcpMessage msg = new TcpMessage();
