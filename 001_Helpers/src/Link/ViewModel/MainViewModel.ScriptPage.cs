@@ -567,7 +567,8 @@ namespace Link.ViewModel
         {
             if (step.Actions.Count > 0)
             {
-                for (int rowIndex = 0; rowIndex < (step.Actions.SelectMany(a => a.Datas).FirstOrDefault()?.TestValues.Count ?? 0); rowIndex++)
+                int rows = step.Actions.SelectMany(a => a.Datas).FirstOrDefault()?.TestValues.Count ?? 0;
+                for (int rowIndex = 0; rowIndex < rows; rowIndex++)
                 {
                     string line = rowIndex.ToString() + ",";
                     foreach (var action in step.Actions)
