@@ -144,7 +144,7 @@ namespace Protocol
             UInt16 crc;
             if (data.Length - offset < PACKET_CTRL_FIELD_LEN)
             {
-                return 226;
+                return (int)Helpers.Protocol.UnpackStatus.ErrorLength;
             }
             Byte header = data[offset];
             Byte pktLen = data[offset + 1];
@@ -152,7 +152,7 @@ namespace Protocol
 
             if ((offset + pktLen) > data.Length)
             {
-                return 226;
+                return (int)Helpers.Protocol.UnpackStatus.ErrorLength;
             }
             if (header == PACKET_HEADER && pktLen >= PACKET_CTRL_FIELD_LEN && pktLen <= DEFAULT_MAX_PACKET_LEN && pktVer == PACKET_VERSION)
             {
@@ -173,12 +173,12 @@ namespace Protocol
                 }
                 else
                 {
-                    return 228;
+                    return (int)Helpers.Protocol.UnpackStatus.ErrorCrc;
                 }
             }
             else
             {
-                return 225;
+                return (int)Helpers.Protocol.UnpackStatus.ErrorHeader;
             }
         }
 
@@ -197,7 +197,7 @@ namespace Protocol
             sentence += " CRC:" + packet.CheckSum.ToString("X4");
 
             sentence += " DATA:" ;
-            if (packet.Length - 9 != 0)
+            if (packet.Length - PACKET_CTRL_FIELD_LEN != 0)
             {
                 for (int i = 0; i < packet.Length - (int)PACKET_CTRL_FIELD_LEN; i++)
                 {

@@ -136,7 +136,7 @@ namespace Helpers.Protocol
                     return false;
 
                 if (length > 0)
-                    Buffer.BlockCopy(data, (int)offset, packet.RawData, (int)6 + 1, (int)length);
+                    Buffer.BlockCopy(data, (int)offset, packet.RawData, Field.Data, (int)length);
 
                 packet.RawData[1] = (byte)(PacketControlFieldLength + length);
                 cksum = Crc.CalcXmodemCrc(packet.RawData, packet.RawData[1] - 2);
@@ -179,19 +179,19 @@ namespace Helpers.Protocol
             if ((data.Length - offset < PacketControlFieldLength))
             {
                 //数据不够一包  继续读
-                return 224;
+                return (int)UnpackStatus.NotEnough;
             }
 
             try
             {
                 header = data[offset];
                 len = data[offset + 1];
-                version = (byte)(data[(int)offset + 5] >> 6);
+                version = (byte)(data[offset + Field.Ctrl] >> 6);
 
                 if (offset + len > data.Length)
                 {
                     //数据不足，继续读
-                    return 226;
+                    return (int)UnpackStatus.ErrorLength;
                 }
 
                 //包头，长度，版本号
@@ -218,18 +218,18 @@ namespace Helpers.Protocol
                     }
                     else
                     {
-                        return 228;
+                        return (int)UnpackStatus.ErrorCrc;
                     }
                 }
                 else
                 {
-                    return 225;
+                    return (int)UnpackStatus.ErrorHeader;
                 }
 
             }
             catch
             {
-                return 224;
+                return (int)UnpackStatus.NotEnough;
             }
         }
 
@@ -242,11 +242,11 @@ namespace Helpers.Protocol
             packetstr += " 指令:" + packet.Cmd.ToString("X2");
             packetstr += " 校验:" + packet.CheckSum.ToString("X4");
             packetstr += " 数据:";
-            if (packet.Length - 9 != 0)
+            if (packet.Length - PacketControlFieldLength != 0)
             {
-                for (int i = 0; i < (packet.Length - 9); i++)
+                for (int i = 0; i < (packet.Length - (int)PacketControlFieldLength); i++)
                 {
-                    packetstr += packet.RawData[7 + i].ToString("X2") + " ";
+                    packetstr += packet.RawData[Field.Data + i].ToString("X2") + " ";
                 }
             }
             else
