@@ -215,7 +215,7 @@ namespace Link.ViewModel
                 return;
             }
             DeviceOfflineCountReset();
-            int position = 7;
+            int position = Field.Data;
             if (packet.Cmd == GenericCmd.Ping)
             {
                 TiFocEsc.RunMode = (DeviceHelper.DeviceRunMode)packet.RawData[position++];
@@ -328,7 +328,7 @@ namespace Link.ViewModel
 
         private void Handler_DeviceEnterBoot(PacketEvents e, Packet packet)
         {
-            if (e == PacketEvents.PacketAck && packet.RawData[7] == 0)
+            if (e == PacketEvents.PacketAck && packet.RawData[Field.Data] == 0)
             {
                 DeviceUpgrade_CheckVersion();
                 return;

@@ -280,7 +280,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                int index = 7;
+                int index = Field.Data;
                 TiFocDevice.FocStatus focStatus = new TiFocDevice.FocStatus();
 
                 DeviceOfflineCountReset();
@@ -401,7 +401,7 @@ namespace Link.ViewModel
             else
             {
                 errcnt++;
-                LogAppend(string.Format("Status Nak:cmd:{0},total:{1}", packet.RawData[6].ToString("X2"), errcnt));
+                LogAppend(string.Format("Status Nak:cmd:{0},total:{1}", packet.RawData[Field.Cmd].ToString("X2"), errcnt));
             }
             if (BtnRecordRunning.IsChecked)
             {
@@ -423,7 +423,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                int index = 7;
+                int index = Field.Data;
                 TiFocDevice.FocStatus1 focStatus = new TiFocDevice.FocStatus1();
 
                 DeviceOfflineCountReset();
@@ -517,7 +517,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                int index = 7;
+                int index = Field.Data;
                 TiFocDevice.FocStatus2 focStatus = new TiFocDevice.FocStatus2();
 
                 DeviceOfflineCountReset();
@@ -610,7 +610,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     BtnFocDebugMode.Content = "退出工程模式";
                     BtnFocDebugMode.IsChecked = true;
@@ -626,7 +626,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     BtnFocDebugMode.Content = "进入工程模式";
                     BtnFocDebugMode.IsChecked = false;
@@ -657,7 +657,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     BtnFocPIDMode.Content = "退出PID模式";
                     BtnFocPIDMode.IsChecked = true;
@@ -673,7 +673,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     BtnFocPIDMode.Content = "进入PID模式";
                     BtnFocPIDMode.IsChecked = false;
@@ -718,7 +718,7 @@ namespace Link.ViewModel
             {
                 DeviceOfflineCountReset();
 
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     GetFocPidParam();
                     return;

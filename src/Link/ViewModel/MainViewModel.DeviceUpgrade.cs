@@ -232,7 +232,7 @@ namespace Link.ViewModel
         {
             //2.检查固件是否匹配版本，向设备请求版本信息，如果固件匹配，才写入固件
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, 0, 0x02, NeedAck.Ack, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, deviceUpgrade.TargetAddr, 0, GenericCmd.GetVersion, NeedAck.Ack, ref packet);
             packet.Handler = Handler_DeviceUpgradeCheckVersion;
             packet.Retry = 6;
             packet.Timeout = 500;
@@ -253,7 +253,7 @@ namespace Link.ViewModel
                 if (IsDownloadToLink)
                 {
                     LogAppend("IsDownloadToLink");
-                    targetAddr = 0xFE;
+                    targetAddr = Addr.Link;
                     dataType = 2;
                     if (CurrentLink.LinkType == LinkType.LinkLite)
                     {
@@ -274,7 +274,7 @@ namespace Link.ViewModel
                 }
                 else
                 {
-                    string hardware = Encoding.UTF8.GetString(packet.RawData, 7, 16);
+                    string hardware = Encoding.UTF8.GetString(packet.RawData, Field.Data, ProtocolHelper.HardwareMajorLength);
                     int dot = hardware.LastIndexOf('.');
                     if (dot > 0)
                     {
@@ -299,7 +299,7 @@ namespace Link.ViewModel
                     }
                     if (DebugOption.Upgrade)
                         LogAppend(string.Format("DataID:{0} PaketLimit:{1} bytes", dataId, packetLimit));
-                    if (deviceUpgrade.CreatUpgradePacket(0xFF, targetAddr, dataType, dataId, packetLimit, ref deviceUpgrade))
+                    if (deviceUpgrade.CreatUpgradePacket(Addr.Host, targetAddr, dataType, dataId, packetLimit, ref deviceUpgrade))
                     {
                         DeviceUpgradeProgressBar.Value = 6;
                         deviceUpgrade.Retry = 0;
@@ -322,7 +322,7 @@ namespace Link.ViewModel
         private void DeviceUpgrade_DataPrepare()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, 0xFF, 0x05, deviceUpgrade.PreparePacket.RawData, 0, deviceUpgrade.PreparePacket.Length, NeedAck.Ack, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, deviceUpgrade.TargetAddr, 0xFF, GenericCmd.DataPrepare, deviceUpgrade.PreparePacket.RawData, 0, deviceUpgrade.PreparePacket.Length, NeedAck.Ack, ref packet);
             packet.Handler = Handler_DeviceUpgradeDataPrepare;
             if (IsDownloadToLink)
             {
@@ -340,7 +340,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     if (DebugOption.isEnable)
                         LogAppend("Prepare ok!");
@@ -361,7 +361,7 @@ namespace Link.ViewModel
             for (int i = 0; i < deviceUpgrade.DataPackets.Count; i++)
             {
                 Packet packet = new Packet();
-                ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, (byte)packetid, 0x06, deviceUpgrade.DataPackets[packetid].RawData, 0, deviceUpgrade.DataPackets[packetid].Length, NeedAck.Ack, ref packet);
+                ProtocolHelper.CreatPacket(Addr.Host, deviceUpgrade.TargetAddr, (byte)packetid, GenericCmd.DataWrite, deviceUpgrade.DataPackets[packetid].RawData, 0, deviceUpgrade.DataPackets[packetid].Length, NeedAck.Ack, ref packet);
                 packet.Handler = Handler_DeviceUpgradeWriteAppData;
                 packet.Retry = 3;
                 packet.Timeout = 1000;
@@ -376,15 +376,15 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     int progress = 10 + (int)(((float)deviceUpgrade.AppDataIndex / deviceUpgrade.DataPackets.Count) * 90);
                     if (progress >= DeviceUpgradeProgressBar.Value + 1)
                     {
-                        Application.Current.Dispatcher.Invoke(new Action(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             DeviceUpgradeProgressBar.Value = progress;
-                        }));
+                        });
                     }
 
                     deviceUpgrade.AppDataIndex++;
@@ -409,7 +409,7 @@ namespace Link.ViewModel
         private void DeviceUpgrade_Verify()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(0xFF, deviceUpgrade.TargetAddr, 0, 0x07, deviceUpgrade.VerifyPacket.RawData, 0, deviceUpgrade.VerifyPacket.Length, NeedAck.Ack, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, deviceUpgrade.TargetAddr, 0, GenericCmd.DataVerify, deviceUpgrade.VerifyPacket.RawData, 0, deviceUpgrade.VerifyPacket.Length, NeedAck.Ack, ref packet);
             packet.Handler = Handler_DeviceUpgradeVerify;
             packet.Retry = 3;
             packet.Timeout = 1000;
@@ -419,7 +419,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     DeviceUpgradeProgressBar.Value = 100;
                     if (DebugOption.Upgrade)
@@ -438,7 +438,7 @@ namespace Link.ViewModel
         private void DeviceExitBoot(byte addr)
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(0xFF, addr, 0, 0x08, NeedAck.Ack, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, addr, 0, GenericCmd.ExitBoot, NeedAck.Ack, ref packet);
             packet.Handler = DeviceExitBootAck;
             packet.Retry = 3;
             packet.Timeout = 100;
@@ -448,7 +448,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     if (deviceUpgrade.IsUpgrading)
                     {

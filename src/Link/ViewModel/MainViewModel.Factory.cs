@@ -302,7 +302,7 @@ namespace Link.ViewModel
                     }
                     cmd.AddRange(data);
                 }
-                Helpers.Protocol.ProtocolHelper.CreatPacket(0xFF, esc_addr[0], 0x00, cmd4[0], cmd.ToArray(), 0, (uint)cmd.Count, Helpers.Protocol.NeedAck.NotAck, ref packet);
+                Helpers.Protocol.ProtocolHelper.CreatPacket(Helpers.Protocol.Addr.Host, esc_addr[0], 0x00, cmd4[0], cmd.ToArray(), 0, cmd.Count, Helpers.Protocol.NeedAck.NotAck, ref packet);
                 packet.Handler = null;
                 packet.Retry = 0;
                 packet.Timeout = 0;

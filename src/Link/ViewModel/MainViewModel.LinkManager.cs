@@ -287,7 +287,7 @@ namespace Link.ViewModel
         private void PingLink()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.Ping, NeedAck.NotAck, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, Addr.Link, 0, GenericCmd.Ping, NeedAck.NotAck, ref packet);
             packet.Handler = Handler_PingLink;
             packet.Retry = 3;
             packet.Timeout = 1000;
@@ -296,7 +296,7 @@ namespace Link.ViewModel
 
         private void Handler_PingLink(PacketEvents e, Packet packet)
         {
-            int position = 7;
+            int position = Field.Data;
             if (e == PacketEvents.PacketAck)
             {
                 CurrentLink.RunMode = (DeviceHelper.DeviceRunMode)packet.RawData[position++];
@@ -308,7 +308,7 @@ namespace Link.ViewModel
         private void GetLinkVersion()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.GetVersion, NeedAck.NotAck, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, Addr.Link, 0, GenericCmd.GetVersion, NeedAck.NotAck, ref packet);
             packet.Handler = Handler_LinkVersion;
             packet.Retry = 3;
             packet.Timeout = 300;
@@ -317,7 +317,7 @@ namespace Link.ViewModel
 
         private void Handler_LinkVersion(PacketEvents e, Packet packet)
         {
-            int position = 7;
+            int position = Field.Data;
             if (e == PacketEvents.PacketAck)
             {
                 string linkHw = Encoding.UTF8.GetString(packet.RawData, position, 16);
@@ -365,7 +365,7 @@ namespace Link.ViewModel
 
         private void LinkFirmwareListReset()
         {
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 LinkFirmwareList.Clear();
                 for (uint i = 0; i < 1; i++)
@@ -373,7 +373,7 @@ namespace Link.ViewModel
                     LinkFirmwareList.Add(
                         new FirmwareList.FirmwareListInfo(false, "DATA", i + 1, "-", "-", "-", "-", "-", "-"));
                 };
-            }));
+            });
         }
 
 
@@ -392,7 +392,7 @@ namespace Link.ViewModel
             byte[] param = new byte[] { type, index };
             if (index < 1)
             {
-                ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.LinkGetFirmwareInfo, param, 0, 2, NeedAck.NotAck, ref packet);
+                ProtocolHelper.CreatPacket(Addr.Host, Addr.Link, 0, GenericCmd.LinkGetFirmwareInfo, param, 0, 2, NeedAck.NotAck, ref packet);
                 packet.Handler = Handler_LinkFirmwareList;
                 packet.Retry = 3;
                 packet.Timeout = 100;
@@ -403,7 +403,7 @@ namespace Link.ViewModel
 
         private void Handler_LinkFirmwareList(PacketEvents e, Packet packet)
         {
-            int position = 7;
+            int position = Field.Data;
             if (e == PacketEvents.PacketAck)
             {
                 LinkDeleteAll.IsEnabled = true;
@@ -501,7 +501,7 @@ namespace Link.ViewModel
             packet.Handler = Handler_GetLinkDeviceInfo;
             packet.Retry = 3;
             packet.Timeout = 300;
-            ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.GetVersion, NeedAck.NotAck, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, Addr.Link, 0, GenericCmd.GetVersion, NeedAck.NotAck, ref packet);
             PktList.Add(packet);
             for (int i = 0; i < 16; i++)
             {
@@ -511,7 +511,7 @@ namespace Link.ViewModel
                 packet1.Handler = Handler_GetLinkDeviceInfo;
                 packet1.Retry = 3;
                 packet1.Timeout = 300;
-                ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.LinkGetFirmwareInfo, param, 0, 2, NeedAck.NotAck, ref packet1);
+                ProtocolHelper.CreatPacket(Addr.Host, Addr.Link, 0, GenericCmd.LinkGetFirmwareInfo, param, 0, 2, NeedAck.NotAck, ref packet1);
                 PktList.Add(packet1);
             }
             SendPackets(PktList);
@@ -523,12 +523,12 @@ namespace Link.ViewModel
             {
                 switch (packet.Cmd)
                 {
-                    case (byte)GenericCmd.GetVersion:
+                    case GenericCmd.GetVersion:
                         {
                             Handler_LinkVersion(e, packet);
                         }
                         break;
-                    case (byte)GenericCmd.LinkGetFirmwareInfo:
+                    case GenericCmd.LinkGetFirmwareInfo:
                         {
                             byte index = (byte)BitConverter.ToChar(packet.RawData, 8);
                             if (index < 1)
@@ -550,7 +550,7 @@ namespace Link.ViewModel
                 Packet packet = new Packet();
                 byte[] param = new byte[] { type, index };
 
-                ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.LINK_DELETE_FW, param, 0, 2, NeedAck.NotAck, ref packet);
+                ProtocolHelper.CreatPacket(Addr.Host, Addr.Link, 0, GenericCmd.LINK_DELETE_FW, param, 0, 2, NeedAck.NotAck, ref packet);
                 packet.Handler = Handler_DeleteLinkFirmware;
                 packet.Retry = 3;
                 packet.Timeout = 100;
@@ -561,7 +561,7 @@ namespace Link.ViewModel
 
         private void Handler_DeleteLinkFirmware(PacketEvents e, Packet packet)
         {
-            int position = 7;
+            int position = Field.Data;
             if (e == PacketEvents.PacketAck)
             {
                 byte result = (byte)BitConverter.ToChar(packet.RawData, position);
@@ -583,7 +583,7 @@ namespace Link.ViewModel
         private void LinkUpgrade_SetFirmwareInfo()
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, 254, 0, (byte)GenericCmd.LINK_SET_FW_INFO,
+            ProtocolHelper.CreatPacket(Addr.Host, Addr.Link, 0, GenericCmd.LINK_SET_FW_INFO,
                         deviceUpgrade.LinkSetFwInfoPacket.RawData,
                         0, deviceUpgrade.LinkSetFwInfoPacket.Length, NeedAck.NotAck, ref packet);
 
@@ -601,7 +601,7 @@ namespace Link.ViewModel
         {
             if (e == PacketEvents.PacketAck)
             {
-                if (packet.RawData[7] == 0)
+                if (packet.RawData[Field.Data] == 0)
                 {
                     LinkUpgradeSuccess("固件下载成功");
                     if ( DebugOption.Upgrade == true )
@@ -625,7 +625,7 @@ namespace Link.ViewModel
             {
                 param.AddRange(data);
             }
-            ProtocolHelper.CreatPacket(255, addr, 0, (byte)GenericCmd.SetStatus, param.ToArray(), 0,
+            ProtocolHelper.CreatPacket(Addr.Host, addr, 0, GenericCmd.SetStatus, param.ToArray(), 0,
             param.Count, NeedAck.NotAck, ref packet);
 
             packet.Handler = handler;
@@ -643,7 +643,7 @@ namespace Link.ViewModel
             {
                 param.AddRange(data);
             }
-            ProtocolHelper.CreatPacket(255, addr, 0, (byte)GenericCmd.GetStatus, param.ToArray(), 0,
+            ProtocolHelper.CreatPacket(Addr.Host, addr, 0, GenericCmd.GetStatus, param.ToArray(), 0,
                 param.Count, NeedAck.NotAck, ref packet);
 
             packet.Handler = handler;
@@ -663,7 +663,7 @@ namespace Link.ViewModel
             {
                 param.AddRange(data);
             }
-            ProtocolHelper.CreatPacket(255, addr, 0, (byte)GenericCmd.SetParam, param.ToArray(), 0,
+            ProtocolHelper.CreatPacket(Addr.Host, addr, 0, GenericCmd.SetParam, param.ToArray(), 0,
             param.Count, NeedAck.NotAck, ref packet);
 
             packet.Handler = handler;
@@ -682,7 +682,7 @@ namespace Link.ViewModel
             {
                 param.AddRange(data);
             }
-            ProtocolHelper.CreatPacket(255, addr, 0, (byte)GenericCmd.GetParam, param.ToArray(), 0,
+            ProtocolHelper.CreatPacket(Addr.Host, addr, 0, GenericCmd.GetParam, param.ToArray(), 0,
                 param.Count, NeedAck.NotAck, ref packet);
 
             packet.Handler = handler;
@@ -722,14 +722,14 @@ namespace Link.ViewModel
         private bool SendCmdPacket(byte receiver, byte cmd)
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, receiver, 0, cmd, NeedAck.NotAck, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, receiver, 0, cmd, NeedAck.NotAck, ref packet);
             return SendPacket(packet);
         }
 
         private bool SendCmdPacket(byte receiver, byte cmd, byte[] data, long offset, long len)
         {
             Packet packet = new Packet();
-            ProtocolHelper.CreatPacket(255, receiver, 0, cmd, data, offset, len, NeedAck.NotAck, ref packet);
+            ProtocolHelper.CreatPacket(Addr.Host, receiver, 0, cmd, data, offset, len, NeedAck.NotAck, ref packet);
             return SendPacket(packet);
         }
 
@@ -753,11 +753,11 @@ namespace Link.ViewModel
         private int ScanLinkDeviceItems()
         {
             SerialPortDesc currLinkDevice = new SerialPortDesc();
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 LinkSelectItems.Clear();
 
-            }));
+            });
 
             LinkDevices = SerialPortHelper.GetSerialPortList();
             if (LinkDevices.Count > 0)
@@ -801,11 +801,11 @@ namespace Link.ViewModel
                             break;
                     }
 
-                    Application.Current.Dispatcher.Invoke((Action)(() =>
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
                         LinkSelectItems.Add(dev);
 
-                    }));
+                    });
 
 
                     if (dev.PortName == CurrentLink.SerialPortDesc.PortName)
@@ -914,7 +914,7 @@ namespace Link.ViewModel
         {
             if (TiFocEsc.IsConnected == true)
             {
-                SendCmdPacket(TiFocEsc.Address, (byte)FocCmd.GetStatus1);
+                SendCmdPacket(TiFocEsc.Address, FocCmd.GetStatus1);
             }
         }
 
@@ -922,7 +922,7 @@ namespace Link.ViewModel
         {
             if (TiFocEsc.IsConnected == true)
             {
-                SendCmdPacket(TiFocEsc.Address, (byte)FocCmd.GetStatus2);
+                SendCmdPacket(TiFocEsc.Address, FocCmd.GetStatus2);
             }
         }
 
@@ -932,7 +932,7 @@ namespace Link.ViewModel
             byte[] data = new byte[2];
             data[0] = (byte)index;
             data[1] = (byte)(index >> 8);
-            SendCmdPacket(addr, (byte)GenericCmd.GetStatus, data, 0, 2);
+            SendCmdPacket(addr, GenericCmd.GetStatus, data, 0, 2);
         }
 
         private void SetStatus(byte addr, ushort index, List<byte> data)
@@ -941,7 +941,7 @@ namespace Link.ViewModel
             param.Add((byte)index);
             param.Add((byte)(index >> 8));
             param.AddRange(data);
-            SendCmdPacket(addr, (byte)GenericCmd.SetStatus, param.ToArray(), 0, param.Count);
+            SendCmdPacket(addr, GenericCmd.SetStatus, param.ToArray(), 0, param.Count);
         }
 
         private void GetFocStatus(ushort index)

@@ -57,7 +57,7 @@ namespace Link.ViewModel
                 foreach (var data in datas)
                 {
                     object value = null;
-                    var ret = TestConfigration.TestConfig.ArrayToObject(packet.RawData, 7 + data.Offset, data.Length, data.Type, ref value);
+                    var ret = TestConfigration.TestConfig.ArrayToObject(packet.RawData, Field.Data + data.Offset, data.Length, data.Type, ref value);
                     if (!ret)
                     {
                         LogAppend($"Data[{data.Name}] 数据转换失败");
@@ -145,7 +145,7 @@ namespace Link.ViewModel
                                 {
                                     if (waitResponse.ResponseEvent.WaitOne(action.Timeout))
                                     {
-                                        if (waitResponse.AckPacket.RawData[7] != 0x00)
+                                        if (waitResponse.AckPacket.RawData[Field.Data] != 0x00)
                                         {
                                             LogAppend("Link回复设置失败");
                                             return false;
@@ -228,7 +228,7 @@ namespace Link.ViewModel
                                             {
                                                 if (waitResponse.ResponseEvent.WaitOne(action.Timeout))
                                                 {
-                                                    if (waitResponse.AckPacket.RawData[7] != 0x00)
+                                                    if (waitResponse.AckPacket.RawData[Field.Data] != 0x00)
                                                     {
                                                         LogAppend("Link回复设置失败");
                                                         return false;
