@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using Helpers.Protocol;
 using LinkUtils;
 
 namespace CanHub.Logger
@@ -220,7 +221,7 @@ namespace CanHub.Logger
                             item.CRC16 = BitConverter.ToUInt16(bytes, itemPos);
                             itemPos += 2;
 
-                            ushort crc = Crc.CalcXmodemCrc(bytes, pos, (long)(item.Length - 2));
+                            ushort crc = Crc.CalcXmodemCrc(bytes, pos, item.Length - 2);
                             if (item.CRC16 == crc)
                             {
                                 item.isVaild = true;
@@ -374,7 +375,7 @@ namespace CanHub.Logger
 
             switch (cmd)
             {
-                case 0x01:
+                case GenericCmd.Ping:
                     if (pos + 2 > total)
                     {
                         return false;
@@ -386,7 +387,7 @@ namespace CanHub.Logger
                     values.Value.Add(bytes[pos]);
                     break;
 
-                case 0x02:
+                case GenericCmd.GetVersion:
                     if (offset + 34 > total)
                     {
                         return false;
@@ -411,7 +412,7 @@ namespace CanHub.Logger
                     values.Value.Add(Converter.UintToVersionString(BitConverter.ToUInt32(bytes, pos)));
                     break;
 
-                case 0x13:
+                case FocCmd.GetHardwareMinor:
                     if (pos + 16 > total)
                     {
                         return false;
@@ -422,7 +423,7 @@ namespace CanHub.Logger
                     values.Value.Add(motor);
                     break;
 
-                case 0x10:
+                case FocCmd.GetStatus1:
                     if (offset + 30 > total)
                     {
                         return false;
@@ -506,7 +507,7 @@ namespace CanHub.Logger
                     pos += 2;
                     break;
 
-                case 0x11:
+                case FocCmd.GetStatus2:
                     if (pos + 11 > total)
                     {
                         return false;
@@ -535,7 +536,7 @@ namespace CanHub.Logger
                     values.Value.Add(BitConverter.ToUInt16(bytes, pos));
                     break;
 
-                case 0x12:
+                case FocCmd.GetErrorStatus:
                     if (pos + 32 > total)
                     {
                         return false;

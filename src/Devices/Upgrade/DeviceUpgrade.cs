@@ -84,7 +84,7 @@ namespace Devices.Upgrade
                         fs.Read(data, 0, (int)fs.Length);
                         for (int i = 0; i < dummy; i++)
                         {
-                            data[fs.Length + i] = (byte)0xFF;
+                            data[fs.Length + i] = 0xFF;
                         }
                         NewApp.AppData.Clear();
                         NewApp.AppData.AddRange(data);
@@ -158,7 +158,7 @@ namespace Devices.Upgrade
         public bool CreatUpgradePacket(byte sender, byte reciever, byte type, byte id, uint packetlimit, ref DeviceUpgrade Upgrade)
         {
             Upgrade.DataPackets.Clear();
-            packetlimit -= 9;
+            packetlimit -= ProtocolHelper.PacketControlFieldLength;
             if (Upgrade.NewApp.AppSize % 256 == 0 && Upgrade.NewApp.AppData.Count != 0
                 && packetlimit > 32)
             {
@@ -173,7 +173,6 @@ namespace Devices.Upgrade
 
                     long index = appsize;
                     ushort pieces = 0;
-                    byte count = 0;
                     while (index > 0)
                     {
                         Packet packet = new Packet();
@@ -189,7 +188,6 @@ namespace Devices.Upgrade
                             packet.Length = (byte)index;
                             index = 0;
                         }
-                        count++;
                         pieces++;
 
                         Upgrade.DataPackets.Add(packet);
@@ -199,7 +197,6 @@ namespace Devices.Upgrade
                     byte[] data = new byte[256];
                     long offset = 0;
 
-                    offset = 0;
                     data[offset++] = (byte)appcrc;
                     data[offset++] = (byte)(appcrc >> 8);
                     Upgrade.VerifyPacket.Length = (byte)offset;
@@ -214,7 +211,6 @@ namespace Devices.Upgrade
                     data[offset++] = (byte)(appsize >> 24);
                     data[offset++] = (byte)pieces;
                     data[offset++] = (byte)(pieces >> 8);
-                    count = 0xFF;
                     Upgrade.PreparePacket.Length = (byte)offset;
                     System.Array.Copy(data, Upgrade.PreparePacket.RawData, offset);
 
@@ -234,9 +230,9 @@ namespace Devices.Upgrade
                     data[offset++] = (byte)(appver >> 16);
                     data[offset++] = (byte)(appver >> 24);
                     string major = Upgrade.NewApp.HwMajor;
-                    if (major.Length > 16)
+                    if (major.Length > HARDWARE_MAJOR_LENGTH)
                     {
-                        major = major.Substring(0, 16);
+                        major = major.Substring(0, HARDWARE_MAJOR_LENGTH);
                     }
                     byte[] majorbytes = new byte[17];
                     Array.Clear(majorbytes, 0, majorbytes.Length);
@@ -244,9 +240,9 @@ namespace Devices.Upgrade
                     Array.Copy(majorbytes, 0, data, offset, majorbytes.Length);
                     offset += majorbytes.Length;
                     string minor = Upgrade.NewApp.HwMinor ?? "";
-                    if (minor.Length > 16)
+                    if (minor.Length > HARDWARE_MINOR_LENGTH)
                     {
-                        minor = minor.Substring(0, 16);
+                        minor = minor.Substring(0, HARDWARE_MINOR_LENGTH);
                     }
                     byte[] minorbytes = new byte[17];
                     Array.Clear(minorbytes, 0, minorbytes.Length);

@@ -161,7 +161,7 @@ namespace Firmware.Decrypt
                         idx += 4;
                         // 获取 1970.1.1 的 「本地时间」
                         DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
-                        startTime = startTime.AddSeconds((double)(EpkInfo.CreatTime));
+                        startTime = startTime.AddSeconds(EpkInfo.CreatTime);
                         info += "生成时间：" + startTime.ToString("yyyy-MM-dd HH:mm:ss") + Environment.NewLine;
                         //------------------------------------------------
 
@@ -234,8 +234,6 @@ namespace Firmware.Decrypt
                         rm.Padding = PaddingMode.PKCS7;
                         ICryptoTransform transform = rm.CreateDecryptor();
                         byte[] result = transform.TransformFinalBlock(data, (int)EpkPacketInfoSize, (int)(data.Length - EpkPacketInfoSize));
-                        List<byte> encResult = new List<byte>();
-                        encResult.AddRange(result);
 
                         idx = 0;
                         for (int x = 0; x < EpkInfo.PacketNum; x++)
@@ -256,8 +254,7 @@ namespace Firmware.Decrypt
 
                             System.Array.Copy(result, idx, data_t.Name, 0, 32);
                             idx += 32;
-                            string name = "";
-                            name = Encoding.UTF8.GetString(data_t.Name, 0, 32);
+                            string name = Encoding.UTF8.GetString(data_t.Name, 0, 32);
                             info += "固件名称: " + name + Environment.NewLine;
 
                             data_t.Version = BitConverter.ToUInt32(result, idx);
@@ -273,22 +270,19 @@ namespace Firmware.Decrypt
                             info += "App版本: " + data_t.AppVerFilter.ToString("X8") + Environment.NewLine;
 
                             System.Array.Copy(result, idx, data_t.HardwareMajor, 0, HW_MAJ_LENGTH);
-                            idx += 16;
-                            string hw_maj = "";
-                            hw_maj = Encoding.UTF8.GetString(data_t.HardwareMajor, 0, HW_MAJ_LENGTH);
+                            idx += HW_MAJ_LENGTH;
+                            string hw_maj = Encoding.UTF8.GetString(data_t.HardwareMajor, 0, HW_MAJ_LENGTH);
                             info += "硬件主版本: " + hw_maj + Environment.NewLine;
 
                             System.Array.Copy(result, idx, data_t.HardwareSub, 0, HW_SUB_LENGTH);
-                            idx += 16;
-                            string hw_sub = "";
-                            hw_sub = Encoding.UTF8.GetString(data_t.HardwareSub, 0, HW_SUB_LENGTH);
+                            idx += HW_SUB_LENGTH;
+                            string hw_sub = Encoding.UTF8.GetString(data_t.HardwareSub, 0, HW_SUB_LENGTH);
                             info += "硬件子版本: " + hw_sub + Environment.NewLine;
 
 
                             System.Array.Copy(result, idx, data_t.SerialNumberFilter, 0, PACKET_SN_LENGTH);
-                            idx += 16;
-                            string snstr = "";
-                            snstr = Encoding.UTF8.GetString(data_t.SerialNumberFilter, 0, 8);
+                            idx += PACKET_SN_LENGTH;
+                            string snstr = Encoding.UTF8.GetString(data_t.SerialNumberFilter, 0, 8);
                             info += "兼容SN: " + snstr + Environment.NewLine;
 
                             data_t.Size = BitConverter.ToUInt32(result, idx);

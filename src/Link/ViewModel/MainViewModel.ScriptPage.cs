@@ -90,8 +90,7 @@ namespace Link.ViewModel
             bool ret = true;
             foreach (var data in action.Datas)
             {
-                TestConfigration.TestConfig.Data Data = new TestConfigration.TestConfig.Data();
-                Data = data;
+                TestConfigration.TestConfig.Data Data = data;
                 ret = ret & TestConfigItem.DataFunction(ref Data);
             }
             return ret;
@@ -491,8 +490,7 @@ namespace Link.ViewModel
                 var actions = step.Actions;
                 foreach (var _action in actions)
                 {
-                    var action = new TestConfigration.TestConfig.Action();
-                    action = _action;
+                    var action = _action;
 
                     action.Result = true;
 

@@ -458,7 +458,7 @@ namespace Utils.TcpTools
             /// 发送报文
             public int Send(byte[] msg)
             {
-                if ((msg == null) || (Enumerable.Count(msg) == 0))
+                if ((msg == null) || (msg.Length == 0))
                     return 0;
                 return TcpSend(msg);
             }
