@@ -322,21 +322,21 @@ namespace Link.ViewModel
                     index += 2;
                     System.Array.Clear(updateData, 0, updateData.Length);
                     System.Array.Copy(packet.RawData, index, updateData, 0, 3);
-                    int val1 = System.BitConverter.ToInt32(updateData, 0);
-                    if ((val1 & 0x800000) == 0x800000)
+                    int raw = System.BitConverter.ToInt32(updateData, 0);
+                    if ((raw & 0x800000) == 0x800000)
                     {
-                        val1 = (int)(val1 | 0xFF000000);
+                        raw = (int)(raw | 0xFF000000);
                     }
-                    focStatus.RPM_Target = (val1) / 10.0f;
+                    focStatus.RPM_Target = raw / 10.0f;
                     index += 3;
                     System.Array.Clear(updateData, 0, updateData.Length);
                     System.Array.Copy(packet.RawData, index, updateData, 0, 3);
-                    val1 = System.BitConverter.ToInt32(updateData, 0);
-                    if ((val1 & 0x800000) == 0x800000)
+                    raw = System.BitConverter.ToInt32(updateData, 0);
+                    if ((raw & 0x800000) == 0x800000)
                     {
-                        val1 = (int)(val1 | 0xFF000000);
+                        raw = (int)(raw | 0xFF000000);
                     }
-                    focStatus.RPM = (val1) / 10.0f;
+                    focStatus.RPM = raw / 10.0f;
                     index += 3;
                     focStatus.Voltage = System.BitConverter.ToUInt16(packet.RawData, index) / 100.0f;
                     index += 2;

@@ -270,7 +270,7 @@ namespace Link.ViewModel
             if (DebugPlotItemsSelected != null)
             {
                 Helpers.Protocol.Packet packet = new Helpers.Protocol.Packet();
-                List<byte> cmd = new List<byte>();
+                List<byte> payload = new List<byte>();
                 List<byte> data = new List<byte>();
                 List<byte> esc_addr = new List<byte>();
 
@@ -279,8 +279,8 @@ namespace Link.ViewModel
                     WindowsNotify(Status.Warning, DebugPlotItemsSelected.Title + "无法转换地址段，请检查输入");
                     return;
                 }
-                List<byte> cmd4 = new List<byte>();
-                if (LinkUtils.Converter.HexStringToBytes(this.DebugPlotItemsSelected.Cmd, ref cmd4) != 1)
+                List<byte> cmdCode = new List<byte>();
+                if (LinkUtils.Converter.HexStringToBytes(this.DebugPlotItemsSelected.Cmd, ref cmdCode) != 1)
                 {
                     WindowsNotify(Status.Warning, DebugPlotItemsSelected.Title + "无法转换命令段，请检查输入");
                     return;
@@ -291,7 +291,7 @@ namespace Link.ViewModel
                     WindowsNotify(Status.Warning, DebugPlotItemsSelected.Title + "无法转换指令段，请检查输入");
                     return;
                 }
-                cmd.AddRange(new byte[] { data_addr[1], data_addr[0] }); //dataAddr
+                payload.AddRange(new byte[] { data_addr[1], data_addr[0] }); //dataAddr
                 if (DebugPlotItemsSelected.Data.Length >= 2)  //发送数据
                 {
 
@@ -300,9 +300,9 @@ namespace Link.ViewModel
                         WindowsNotify(Status.Warning, DebugPlotItemsSelected.Title + "无法转换数据段，请检查");
                         return;
                     }
-                    cmd.AddRange(data);
+                    payload.AddRange(data);
                 }
-                Helpers.Protocol.ProtocolHelper.CreatPacket(Helpers.Protocol.Addr.Host, esc_addr[0], 0x00, cmd4[0], cmd.ToArray(), 0, cmd.Count, Helpers.Protocol.NeedAck.NotAck, ref packet);
+                Helpers.Protocol.ProtocolHelper.CreatPacket(Helpers.Protocol.Addr.Host, esc_addr[0], 0x00, cmdCode[0], payload.ToArray(), 0, payload.Count, Helpers.Protocol.NeedAck.NotAck, ref packet);
                 packet.Handler = null;
                 packet.Retry = 0;
                 packet.Timeout = 0;

@@ -163,9 +163,9 @@ namespace Utils.TcpTools
                 if (client == null)
                 {
                     LogAppend("客户端连接无效");
-                    TcpMessage msg1 = new TcpMessage();
-                    msg1.Event = TcpEvent.Error;
-                    EventHandler?.Invoke(msg1);
+                    TcpMessage msg = new TcpMessage();
+                    msg.Event = TcpEvent.Error;
+                    EventHandler?.Invoke(msg);
                     return;
                 }
                 // 收发数据
