@@ -37,14 +37,14 @@ namespace EscLink.Tests
 
             byte[] crc = (byte[])good.Clone();
             crc[7] ^= 0xFF;
-            Assert.Equal(228, ProtocolHelper.FastUnpack(crc, 0, ref back));
+            Assert.Equal((int)UnpackStatus.ErrorCrc, ProtocolHelper.FastUnpack(crc, 0, ref back));
 
             byte[] header = (byte[])good.Clone();
             header[0] = 0x5A;
-            Assert.Equal(225, ProtocolHelper.FastUnpack(header, 0, ref back));
+            Assert.Equal((int)UnpackStatus.ErrorHeader, ProtocolHelper.FastUnpack(header, 0, ref back));
 
-            Assert.Equal(224, ProtocolHelper.FastUnpack(good.Take(5).ToArray(), 0, ref back));
-            Assert.Equal(226, ProtocolHelper.FastUnpack(good.Take(good.Length - 1).ToArray(), 0, ref back));
+            Assert.Equal((int)UnpackStatus.NotEnough, ProtocolHelper.FastUnpack(good.Take(5).ToArray(), 0, ref back));
+            Assert.Equal((int)UnpackStatus.ErrorLength, ProtocolHelper.FastUnpack(good.Take(good.Length - 1).ToArray(), 0, ref back));
             Assert.Equal(0, ProtocolHelper.FastUnpack(new byte[] { 0x00, 0x11 }.Concat(good).ToArray(), 2, ref back));
         }
 
@@ -73,11 +73,11 @@ namespace EscLink.Tests
             Assert.Equal(new byte[] { 9, 8 }, back.Data.Skip(7).Take(2).ToArray());
 
             Assert.Equal(0, global::Protocol.Utils.UnPacket(new byte[] { 0x00, 0x11 }.Concat(raw).ToArray(), 2, ref back));
-            Assert.Equal(226, global::Protocol.Utils.UnPacket(raw.Take(4).ToArray(), 0, ref back));
-            Assert.Equal(226, global::Protocol.Utils.UnPacket(raw, raw.Length - 4, ref back));
+            Assert.Equal((int)UnpackStatus.ErrorLength, global::Protocol.Utils.UnPacket(raw.Take(4).ToArray(), 0, ref back));
+            Assert.Equal((int)UnpackStatus.ErrorLength, global::Protocol.Utils.UnPacket(raw, raw.Length - 4, ref back));
 
             raw[8] ^= 1;
-            Assert.Equal(228, global::Protocol.Utils.UnPacket(raw, 0, ref back));
+            Assert.Equal((int)UnpackStatus.ErrorCrc, global::Protocol.Utils.UnPacket(raw, 0, ref back));
         }
     }
 }
