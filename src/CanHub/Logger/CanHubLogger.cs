@@ -393,16 +393,16 @@ namespace CanHub.Logger
                         return false;
                     }
                     values.Title.Add("硬件");
-                    string hardware = Encoding.UTF8.GetString(bytes, pos, 16);
+                    string hardware = Encoding.UTF8.GetString(bytes, pos, ProtocolHelper.HardwareMajorLength);
                     hardware = hardware.Replace("\0", "");
                     values.Value.Add(hardware);
-                    pos += 16;
+                    pos += ProtocolHelper.HardwareMajorLength;
 
                     values.Title.Add("序列号");
-                    string sn = Encoding.UTF8.GetString(bytes, pos, 10);
+                    string sn = Encoding.UTF8.GetString(bytes, pos, ProtocolHelper.SerialNumberLength);
                     sn = sn.Replace("\0", "");
                     values.Value.Add(sn);
-                    pos += 10;
+                    pos += ProtocolHelper.SerialNumberLength;
 
                     values.Title.Add("引导");
                     values.Value.Add(Converter.UintToVersionString(BitConverter.ToUInt32(bytes, pos)));
@@ -418,7 +418,7 @@ namespace CanHub.Logger
                         return false;
                     }
                     values.Title.Add("电机");
-                    string motor = Encoding.UTF8.GetString(bytes, pos, 16);
+                    string motor = Encoding.UTF8.GetString(bytes, pos, ProtocolHelper.HardwareMinorLength);
                     motor = motor.Replace("\0", "");
                     values.Value.Add(motor);
                     break;

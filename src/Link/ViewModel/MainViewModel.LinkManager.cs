@@ -140,7 +140,7 @@ namespace Link.ViewModel
                 Command = new RelayCommand<SelectionChangedEventArgs>(FwInfoSelectionChanged)
             };
 
-            CurrentLink.MaxPacketLen = 255;
+            CurrentLink.MaxPacketLen = ProtocolHelper.PacketLengthMax;
             AutoOpenLink();
         }
 
@@ -320,7 +320,7 @@ namespace Link.ViewModel
             int position = Field.Data;
             if (e == PacketEvents.PacketAck)
             {
-                string linkHw = Encoding.UTF8.GetString(packet.RawData, position, 16);
+                string linkHw = Encoding.UTF8.GetString(packet.RawData, position, ProtocolHelper.HardwareMajorLength);
                 linkHw = linkHw.Replace("\0", "");
 
                 if (Regex.IsMatch(linkHw, @"(?i)^[0-9a-zA-Z_-]+$") && linkHw.IndexOf('\0') >= 0)
@@ -328,9 +328,9 @@ namespace Link.ViewModel
                     linkHw = linkHw.Substring(0, linkHw.IndexOf('\0'));
                 }
 
-                position += 16;
-                string sn = Encoding.UTF8.GetString(packet.RawData, position, 10).Replace("\0", "");
-                position += 10;
+                position += ProtocolHelper.HardwareMajorLength;
+                string sn = Encoding.UTF8.GetString(packet.RawData, position, ProtocolHelper.SerialNumberLength).Replace("\0", "");
+                position += ProtocolHelper.SerialNumberLength;
 
                 uint boot = BitConverter.ToUInt32(packet.RawData, position);
                 position += 4;
