@@ -197,7 +197,7 @@ namespace Protocol
             sentence += " CRC:" + packet.CheckSum.ToString("X4");
 
             sentence += " DATA:" ;
-            if (packet.Length - PACKET_CTRL_FIELD_LEN != 0)
+            if (packet.Length - (int)PACKET_CTRL_FIELD_LEN != 0)
             {
                 for (int i = 0; i < packet.Length - (int)PACKET_CTRL_FIELD_LEN; i++)
                 {

@@ -242,7 +242,7 @@ namespace Helpers.Protocol
             packetstr += " 指令:" + packet.Cmd.ToString("X2");
             packetstr += " 校验:" + packet.CheckSum.ToString("X4");
             packetstr += " 数据:";
-            if (packet.Length - PacketControlFieldLength != 0)
+            if (packet.Length - (int)PacketControlFieldLength != 0)
             {
                 for (int i = 0; i < (packet.Length - (int)PacketControlFieldLength); i++)
                 {
